@@ -120,7 +120,7 @@ public sealed class Ablauf
                 // A file with an open entry is only looked at again if it is pre-registered and
                 // its next attempt is due; every other state belongs to the upload side.
                 var alt = schlange.OffenFuer(pfad);
-                if (alt is not null && (alt.Zustand != Zustand.Vorgemerkt || alt.NaechsterVersuch > Jetzt)) continue;
+                if (alt is not null && (alt.Zustand != Zustand.WartetAufFertig || alt.NaechsterVersuch > Jetzt)) continue;
                 // Vanished and empty files are not registered, and they come up again on every run
                 // until they have content.
                 if (Stand.Von(pfad) is not { Groesse: > 0 } vorher) continue;
@@ -211,7 +211,7 @@ public sealed class Ablauf
         // rejected as D1003; otherwise it stays pre-registered with the next delay from
         // FertigStufen.
         if (Jetzt - gesehen > 24 * 3600.0) { LehneAb(id, pfad, Fehlernummer.D1003, firma); return; }
-        schlange.Setze(id, Zustand.Vorgemerkt, null, Jetzt + FertigStufen[Math.Min(alt?.Versuche ?? 0, FertigStufen.Length - 1)],
+        schlange.Setze(id, Zustand.WartetAufFertig, null, Jetzt + FertigStufen[Math.Min(alt?.Versuche ?? 0, FertigStufen.Length - 1)],
                        1, null, Jetzt);
     }
 
@@ -240,9 +240,9 @@ public sealed class Ablauf
             if (offen.Count == 0) return;
             // The block lasts as long as this instance, and these entries are parked without any
             // call to the portal.
-            if (gesperrt.ContainsKey(firma.Mandant)) { foreach (var e in offen) schlange.Setze(e.Id, Zustand.GuthabenFehlt, FehlerTexte.Nummer(Fehlernummer.D4002), 0, 0, null, Jetzt); return; }   // 403 zuvor: kein Aufruf
+            if (gesperrt.ContainsKey(firma.Mandant)) { foreach (var e in offen) schlange.Setze(e.Id, Zustand.Angehalten, FehlerTexte.Nummer(Fehlernummer.D4002), 0, 0, null, Jetzt); return; }   // 403 zuvor: kein Aufruf
             var token = this.token(firma.Mandant);
-            if (token is null) { foreach (var e in offen) schlange.Setze(e.Id, Zustand.GuthabenFehlt, FehlerTexte.Nummer(Fehlernummer.D4001), 0, 0, null, Jetzt); Fehler(Fehlernummer.D4001, firma: firma.Name); return; }
+            if (token is null) { foreach (var e in offen) schlange.Setze(e.Id, Zustand.Angehalten, FehlerTexte.Nummer(Fehlernummer.D4001), 0, 0, null, Jetzt); Fehler(Fehlernummer.D4001, firma: firma.Name); return; }
             while (offen.Count > 0)
             {
                 var stapel = new List<Eintrag>(); var b = 0L; var namen = new HashSet<string>(); var haengt = new HashSet<string>();
@@ -283,7 +283,7 @@ public sealed class Ablauf
                                   .Select(x => new Uploaddatei(Dateiarten.UploadName(x.e.Name, x.art!.Value), Dateiarten.Mime(x.art!.Value), x.e.Kopie!, x.e.Hash!)).ToList();
         // All entries are marked as being sent before the call, including the ones left out of the
         // upload.
-        foreach (var e in stapel) schlange.Setze(e.Id, Zustand.WirdGesendet, null, 0, 0, null, Jetzt);
+        foreach (var e in stapel) schlange.Setze(e.Id, Zustand.Laedt, null, 0, 0, null, Jetzt);
         try
         {
             var antworten = await portal.LadeHoch(uploaddateien, token);
@@ -304,9 +304,9 @@ public sealed class Ablauf
             return true;
         }
         catch (ApiFehler ex) when (ex.Status == 401)
-        { foreach (var e in stapel) schlange.Setze(e.Id, Zustand.GuthabenFehlt, FehlerTexte.Nummer(Fehlernummer.D4001), 0, 0, null, Jetzt); Fehler(Fehlernummer.D4001, null, firma.Name); return false; }
+        { foreach (var e in stapel) schlange.Setze(e.Id, Zustand.Angehalten, FehlerTexte.Nummer(Fehlernummer.D4001), 0, 0, null, Jetzt); Fehler(Fehlernummer.D4001, null, firma.Name); return false; }
         catch (ApiFehler ex) when (ex.Status == 403)
-        { gesperrt[firma.Mandant] = true; foreach (var e in stapel) schlange.Setze(e.Id, Zustand.GuthabenFehlt, FehlerTexte.Nummer(Fehlernummer.D4002), 0, 0, null, Jetzt); Fehler(Fehlernummer.D4002, null, grund: ex.Meldung); return false; }
+        { gesperrt[firma.Mandant] = true; foreach (var e in stapel) schlange.Setze(e.Id, Zustand.Angehalten, FehlerTexte.Nummer(Fehlernummer.D4002), 0, 0, null, Jetzt); Fehler(Fehlernummer.D4002, null, grund: ex.Meldung); return false; }
         catch (ApiFehler ex) when (ex.Status is 413 or 422)
         {
             // The server rejected the request as too large or invalid, so each entry is resent on
@@ -326,17 +326,17 @@ public sealed class Ablauf
         {
             var plattmacht = ex.Status == 429;                                      // zu viele Anfragen
             // 429 is checked first, then status 500 or above, then timeout, and any other status
-            // falls back to D1009.
-            var n = plattmacht ? Fehlernummer.D1012 : ex.Status >= 500 ? Fehlernummer.D1010 : ex.Zeitgrenze ? Fehlernummer.D1011 : Fehlernummer.D1009;
+            // falls back to D3001.
+            var n = plattmacht ? Fehlernummer.D3004 : ex.Status >= 500 ? Fehlernummer.D3002 : ex.Zeitgrenze ? Fehlernummer.D3003 : Fehlernummer.D3001;
             // Example: an entry with 2 previous attempts is retried 900 s from now.
-            foreach (var e in stapel) schlange.Setze(e.Id, Zustand.Fehlgeschlagen, FehlerTexte.Nummer(n), Jetzt + NetzStufen[Math.Min(e.Versuche, NetzStufen.Length - 1)], 1, null, Jetzt);
+            foreach (var e in stapel) schlange.Setze(e.Id, Zustand.WartetAufNetz, FehlerTexte.Nummer(n), Jetzt + NetzStufen[Math.Min(e.Versuche, NetzStufen.Length - 1)], 1, null, Jetzt);
             Fehler(n);
             return false;
         }
         catch (Exception)                                                           // jede übrige Ausnahme: in einer Minute erneut
         {
             // This branch sends no message; the entries are only rescheduled 60 s ahead.
-            foreach (var e in stapel) schlange.Setze(e.Id, Zustand.Fehlgeschlagen, FehlerTexte.Nummer(Fehlernummer.D3001), Jetzt + 60.0, 1, null, Jetzt);
+            foreach (var e in stapel) schlange.Setze(e.Id, Zustand.WartetAufNetz, FehlerTexte.Nummer(Fehlernummer.D3001), Jetzt + 60.0, 1, null, Jetzt);
             return false;
         }
     }

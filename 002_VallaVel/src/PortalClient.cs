@@ -111,7 +111,7 @@ public sealed class PortalClient : IPortal
 		// A timeout reaches here as TaskCanceledException and is flagged Zeitueberschreitung, so
 		// callers can tell it apart from an unreachable host. Status 0 means no response arrived.
 		try { antwort = await http.SendAsync(anfrage); }
-		catch (TaskCanceledException) { throw new ApiFehler(0, "Keine Verbindung.", null, Zeitueberschreitung: true); }
+		catch (TaskCanceledException) { throw new ApiFehler(0, "Keine Verbindung.", null, zeitgrenze: true); }
 		catch (HttpRequestException) { throw new ApiFehler(0, "Keine Verbindung.", null); }
 		using (antwort)
 		{

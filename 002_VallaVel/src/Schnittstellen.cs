@@ -8,7 +8,7 @@ namespace VallaVel;
 public interface IPortal
 {
     Task<Konto> Ich(string token);
-    Task<(string, Konto)> LoeseEin(string code, string verifier, string geraet);
+    Task<(string Token, Konto Konto)> LoeseEin(string code, string verifier, string geraet);
     Task<Dictionary<string, Uploadstatus>> LadeHoch(IReadOnlyList<Uploaddatei> dateien, string token);
     Task Abmelden(string token);
 }
