@@ -329,7 +329,7 @@ public partial class Hauptfenster : Window
         Status.Text = modell.Statuszeile;
         // The tooltip advertising the click on the status line is set only when there is something
         // for ZeigeWartende to show.
-        Status.ToolTip = modell.Offene.Any(e => e.Zustand is Zustand.Scheitert or Zustand.Abgelehnt)
+        Status.ToolTip = modell.Offene.Any(e => e.Zustand is Zustand.Angehalten or Zustand.Abgelehnt)
             ? "Klick zeigt, welche Dateien noch nicht im Portal sind" : null;
         ZeigeAblageStand();
         // The disabled state is detected by comparing the status line with a fixed text. If
@@ -559,14 +559,14 @@ public partial class Hauptfenster : Window
         // Finished and duplicate entries open in the portal on a double-click. Failed and rejected
         // entries with an error code open an explanation on a single click. Any other row only
         // shows e.Fehler as its tooltip.
-        var nachPortal = e.Zustand is Zustand.Fertig or Zustand.Doppelt;
+        var nachPortal = e.Zustand is Zustand.Hochgeladen or Zustand.Dublette;
         grid.ToolTip = nachPortal ? "Doppelklick öffnet den Beleg im Portal" : e.Fehler;
         if (nachPortal)
         {
             grid.Cursor = Cursors.Hand;
             grid.MouseLeftButtonDown += (_, a) => { if (a.ClickCount == 2) modell.OeffneImPortal(e); };
         }
-        else if (e.Fehler != null && e.Zustand is Zustand.Scheitert or Zustand.Abgelehnt)
+        else if (e.Fehler != null && e.Zustand is Zustand.Angehalten or Zustand.Abgelehnt)
         {
             grid.Cursor = Cursors.Hand;
             grid.ToolTip = "Klick zeigt, was los ist";
@@ -602,7 +602,7 @@ public partial class Hauptfenster : Window
     /// </summary>
     private void ZeigeWartende(Firma? firma)
     {
-        var wartende = modell.Offene.Where(e => (firma == null || e.Mandant == firma.Mandant) && e.Zustand is Zustand.Scheitert or Zustand.Abgelehnt).ToList();
+        var wartende = modell.Offene.Where(e => (firma == null || e.Mandant == firma.Mandant) && e.Zustand is Zustand.Angehalten or Zustand.Abgelehnt).ToList();
         if (wartende.Count == 0) return;
         // Lists at most 20 files, each with its explained error. For 23 files the text ends with
         // "… und 3 weitere."
@@ -624,12 +624,12 @@ public partial class Hauptfenster : Window
     /// </summary>
     private static FrameworkElement Stil(Eintrag e) => e.Zustand switch
     {
-        Zustand.Fertig => Stand.Erledigt("Hochgeladen"),
-        Zustand.Doppelt => Stand.Ruhig("Schon vorhanden"),
+        Zustand.Hochgeladen => Stand.Erledigt("Hochgeladen"),
+        Zustand.Dublette => Stand.Ruhig("Schon vorhanden"),
         Zustand.Abgelehnt => Stand.Fehler("Nicht angenommen" + (e.Fehler != null ? " · " + e.Fehler : "")),
-        Zustand.Scheitert => Stand.Fehler(e.Fehler == "D-4002" ? "Angehalten" : "Neu verbinden"),
-        Zustand.Offen => Stand.ZuTun("Wartet auf Verbindung"),
-        Zustand.Schreibt => Stand.Ruhig("Wird geschrieben"),
+        Zustand.Angehalten => Stand.Fehler(e.Fehler == "D-4002" ? "Angehalten" : "Neu verbinden"),
+        Zustand.WartetAufNetz => Stand.ZuTun("Wartet auf Verbindung"),
+        Zustand.WartetAufFertig => Stand.Ruhig("Wird geschrieben"),
         _ => Stand.Laeuft("Lädt hoch"),
     };
 
@@ -733,7 +733,7 @@ public partial class Hauptfenster : Window
     private UIElement UploadZeile(Firma firma)
     {
         var wartende = modell.Offene.Count(e => e.Mandant == firma.Mandant && !Zustaende.IstEnde(e.Zustand));
-        var fehler = modell.Offene.Count(e => e.Mandant == firma.Mandant && e.Zustand is Zustand.Scheitert or Zustand.Abgelehnt);
+        var fehler = modell.Offene.Count(e => e.Mandant == firma.Mandant && e.Zustand is Zustand.Angehalten or Zustand.Abgelehnt);
         var grid = Reihe(0, () => Modell.Oeffne(firma.Upload.Ordner), "Doppelklick öffnet den Ordner Upload");
         // The 12-pixel spacer takes the place of the expand arrow used in folder rows.
         Links(grid, new System.Windows.Controls.Border { Width = 12 });
@@ -741,7 +741,7 @@ public partial class Hauptfenster : Window
         Links(grid, Bild(UploadBild, R("TextGedaempft")));
         // Counts as locked only when there is at least one failing entry and every failing entry
         // of this company passes IstGesperrt.
-        var gesperrt = fehler > 0 && modell.Offene.Where(e => e.Mandant == firma.Mandant && e.Zustand is Zustand.Scheitert or Zustand.Abgelehnt).All(modell.IstGesperrt);
+        var gesperrt = fehler > 0 && modell.Offene.Where(e => e.Mandant == firma.Mandant && e.Zustand is Zustand.Angehalten or Zustand.Abgelehnt).All(modell.IstGesperrt);
         if (fehler > 0)
         {
             grid.Cursor = Cursors.Hand;
@@ -760,7 +760,7 @@ public partial class Hauptfenster : Window
     /// <summary>Wie weit die laufende Welle ist: schon hochgeladen von insgesamt.</summary>
     private string Stapel(Firma firma, int offen)
     {
-        var gesamt = modell.UploadStapel.TryGetValue(firma.Mandant, out var w) ? Math.Max(w.Vorher, offen) : offen;
+        var gesamt = modell.UploadStapel.TryGetValue(firma.Mandant, out var w) ? Math.Max(w.Groesste, offen) : offen;
         return Verarbeitung.Hochladen(gesamt - offen, gesamt);
     }
 
@@ -850,11 +850,11 @@ public partial class Hauptfenster : Window
             Background = k.Zustand == Ordnerknoten.Haken.Aus ? R("Flaeche") : R("Blau"),
             BorderBrush = k.Zustand == Ordnerknoten.Haken.Aus ? R("Rand") : Brushes.Transparent,
             BorderThickness = new Thickness(1),
-            ToolTip = k.Zustand == Ordnerknoten.Haken.Alle ? "Haken entfernen: nur in der Cloud behalten" : "Haken setzen: auf diesen PC laden",
+            ToolTip = k.Zustand == Ordnerknoten.Haken.An ? "Haken entfernen: nur in der Cloud behalten" : "Haken setzen: auf diesen PC laden",
             Child = k.Zustand == Ordnerknoten.Haken.Aus ? null : new System.Windows.Shapes.Path
             {
                 // Der Strich steht für »nur ein Teil«. Wer ihn anklickt, bekommt den vollen Haken.
-                Data = Geometry.Parse(k.Zustand == Ordnerknoten.Haken.Teil ? "M1 5 L10 5" : "M1 5 L4 8 L10 1"),
+                Data = Geometry.Parse(k.Zustand == Ordnerknoten.Haken.Teilweise ? "M1 5 L10 5" : "M1 5 L4 8 L10 1"),
                 Stroke = Brushes.White, StrokeThickness = 2,
                 Width = 10, Height = 9, Stretch = Stretch.Uniform,
                 HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
@@ -862,12 +862,12 @@ public partial class Hauptfenster : Window
         };
         // Any state other than fully checked requests local copies; a full check requests
         // cloud-only. Handled stops the mouse-up from bubbling to the parent row.
-        haken.MouseLeftButtonUp += (_, a) => { a.Handled = true; modell.SetzeLokal(k.Pfad, k.Zustand != Ordnerknoten.Haken.Alle, firma); };
+        haken.MouseLeftButtonUp += (_, a) => { a.Handled = true; modell.SetzeLokal(k.Pfad, k.Zustand != Ordnerknoten.Haken.An, firma); };
         Links(zeile, haken);
         var lokal = k.Zustand == Ordnerknoten.Haken.Aus;
         Links(zeile, Bild(lokal ? WolkeBild : OrdnerBild, R("TextGedaempft"), 16));
         // Stand des Ordners, daneben Anzahl und Größe der Dateien.
-        Rechts(zeile, k.Stand == "Aktuell" ? Stand.Erledigt(k.Stand) : k.Zustand != Ordnerknoten.Haken.Alle || k.Dateien == 0 ? Stand.Etikett(k.Stand) : Stand.Laeuft(k.Stand));
+        Rechts(zeile, k.Stand == "Aktuell" ? Stand.Erledigt(k.Stand) : k.Zustand != Ordnerknoten.Haken.An || k.Dateien == 0 ? Stand.Etikett(k.Stand) : Stand.Laeuft(k.Stand));
         if (k.Dateien > 0)
         {
             var zahl = $"{k.Dateien} {(k.Dateien == 1 ? "Datei" : "Dateien")}";

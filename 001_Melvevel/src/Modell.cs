@@ -32,6 +32,7 @@ sealed class Modell : INotifyPropertyChanged
         public List<Firma> Firmen { get; set; } = new();
         public List<string> Bestaetigt { get; set; } = new(); // einmal bestätigt → kein Abfragefenster mehr nötig
         public Dictionary<string, List<string>> NurCloud { get; set; } = new();
+        public string Portal { get; set; } = "https://app.portal.example/api/v1";   // die API; ein Stand-in auf diesem Rechner steht hier
     }
     private static Einstellungen LiesEinstellungen()
     {
@@ -46,7 +47,7 @@ sealed class Modell : INotifyPropertyChanged
     }
     private void Sichere()
     {
-        var e = new Einstellungen { Firmen = Firmen.ToList(), Bestaetigt = bestaetigt.ToList(), Wurzel = Wurzel, NurCloud = nurCloud };
+        var e = new Einstellungen { Firmen = Firmen.ToList(), Bestaetigt = bestaetigt.ToList(), Wurzel = Wurzel, NurCloud = nurCloud, Portal = portalAdresse };
         var tmp = Einstellungsdatei + ".neu";
         System.IO.File.WriteAllText(tmp, JsonSerializer.Serialize(e, new JsonSerializerOptions { WriteIndented = true }));
         System.IO.File.Move(tmp, Einstellungsdatei, overwrite: true);
@@ -111,12 +112,12 @@ sealed class Modell : INotifyPropertyChanged
             var einträge = Abgelegt.Select(p => schlange.NachQuelle(p)).ToList();
             int fertig = einträge.Count(x => x != null && Zustaende.IstEnde(x.Zustand));
             var sonst = einträge.Where(x => x?.Zustand == Zustand.Abgelehnt).ToList();
-            var kaputt = einträge.FirstOrDefault(x => x != null && (x.Zustand == Zustand.AufNeuenVersuch || x.Zustand == Zustand.Geparkt));
+            var kaputt = einträge.FirstOrDefault(x => x != null && (x.Zustand == Zustand.WartetAufNetz || x.Zustand == Zustand.Angehalten));
 
             if (kaputt != null && fertig < gesamt)
             {
                 string grund = kaputt.Fehler == "D-4002" ? "Hochladen ist aus" : "bitte neu verbinden";
-                return new AblageStandDaten((double)fertig / gesamt, $"{kaputt.Name}: {(kaputt.Zustand == Zustand.AufNeuenVersuch ? "wartet auf Verbindung" : grund)}", Fehler: true, Fertig: false);
+                return new AblageStandDaten((double)fertig / gesamt, $"{kaputt.Name}: {(kaputt.Zustand == Zustand.WartetAufNetz ? "wartet auf Verbindung" : grund)}", Fehler: true, Fertig: false);
             }
             if (fertig < gesamt)
             {
@@ -125,8 +126,8 @@ sealed class Modell : INotifyPropertyChanged
                 return new AblageStandDaten((double)fertig / gesamt,
                     gesamt == 1 ? $"{wird} wird hochgeladen" : $"Datei {fertig + 1} von {gesamt} wird hochgeladen: {wird}", sonst.Count > 0, Fertig: false);
             }
-            int neu = einträge.Count(x => x?.Zustand == Zustand.Abgeglichen);
-            int schon = einträge.Count(x => x?.Zustand == Zustand.VorhandenAbgeglichen);
+            int neu = einträge.Count(x => x?.Zustand == Zustand.Hochgeladen);
+            int schon = einträge.Count(x => x?.Zustand == Zustand.Dublette);
             var teile = new List<string>();
             if (neu > 0) teile.Add(neu == 1 ? "1 Datei hochgeladen" : $"{neu} Dateien hochgeladen");
             if (schon > 0) teile.Add(schon == 1 ? "1 schon vorhanden" : $"{schon} schon vorhanden");
@@ -150,12 +151,12 @@ sealed class Modell : INotifyPropertyChanged
         if (OhneVerbindung(e)) return new AblageZeile(name, AblageArt.Fehler, "Nicht verbunden. Bitte die Firma neu verbinden.");
         switch (e.Zustand)
         {
-            case Zustand.Abgeglichen: return new AblageZeile(name, AblageArt.Fertig, "Hochgeladen");
-            case Zustand.VorhandenAbgeglichen: return new AblageZeile(name, AblageArt.Fertig, "Schon vorhanden");
+            case Zustand.Hochgeladen: return new AblageZeile(name, AblageArt.Fertig, "Hochgeladen");
+            case Zustand.Dublette: return new AblageZeile(name, AblageArt.Fertig, "Schon vorhanden");
             case Zustand.Abgelehnt:
                 string grund = e.Fehler != null && Enum.TryParse<Fehlernummer>(e.Fehler.Replace("-", ""), out var fn) ? FehlerTexte.Text(fn, e.Name, Firmenname(e.Mandant)) : e.Fehler ?? "Nicht angenommen";
                 return new AblageZeile(name, AblageArt.Fehler, grund);
-            case Zustand.Geparkt:
+            case Zustand.Angehalten:
                 {
                     // D-4002: Hochladen ist aus. Liegt eine Sperrung vor, steht deren Grund da.
                     string warum = e.Fehler == "D-4002"
@@ -163,7 +164,7 @@ sealed class Modell : INotifyPropertyChanged
                         : "Bitte die Firma neu verbinden.";
                     return new AblageZeile(name, AblageArt.Fehler, warum);
                 }
-            case Zustand.AufNeuenVersuch: return new AblageZeile(name, AblageArt.Laeuft, "Wartet auf Verbindung");
+            case Zustand.WartetAufNetz: return new AblageZeile(name, AblageArt.Laeuft, "Wartet auf Verbindung");
             default: return new AblageZeile(name, AblageArt.Laeuft, "Wird hochgeladen");
         }
     }).ToList();
@@ -173,6 +174,7 @@ sealed class Modell : INotifyPropertyChanged
 
     readonly VallaVel.Warteschlange schlange;
     readonly VallaVel.PortalClient portal;
+    readonly string portalAdresse;
     readonly VallaVel.Ablauf ablauf;
     readonly Spiegler spiegler;
     readonly EigeneAbgleich eigene;
@@ -195,7 +197,8 @@ sealed class Modell : INotifyPropertyChanged
         foreach (var mandant in einstellungen.Bestaetigt) bestaetigt.Add(mandant);
         foreach (var (mandant, pfade) in einstellungen.NurCloud) nurCloud[mandant] = pfade;
 
-        portal = new VallaVel.PortalClient(new Uri("https://app.portal.example/api/v1"), null);
+        portalAdresse = einstellungen.Portal;
+        portal = new VallaVel.PortalClient(new Uri(portalAdresse), null);
         schlange = new VallaVel.Warteschlange(System.IO.Path.Combine(Daten, "warteschlange.sqlite"));
         ablauf = new VallaVel.Ablauf(schlange, portal, System.IO.Path.Combine(Daten, "arbeit"), Tresor.Lies,
             m => { lock (puffer) { puffer.Add(m); } }, null, 20L * 1024 * 1024);
@@ -268,10 +271,10 @@ sealed class Modell : INotifyPropertyChanged
     }
 
     // Zwei Dinge, auf die die Ansicht nicht von selbst kommt:
-    public bool Probleme => Offene.Any(e => (e.Zustand == Zustand.Abgelehnt || e.Zustand == Zustand.AufNeuenVersuch || e.Zustand == Zustand.Geparkt) && !IstGesperrt(e));
+    public bool Probleme => Offene.Any(e => (e.Zustand == Zustand.Abgelehnt || e.Zustand == Zustand.WartetAufNetz || e.Zustand == Zustand.Angehalten) && !IstGesperrt(e));
     public string Sperrgrund { get; private set; }   // der Freitext des Portals, wenn eine Sperrung vorliegt
-    public bool IstGesperrt(Eintrag e) => e.Zustand == Zustand.Geparkt && e.Fehler == "D-4002" && Sperrgrund != null;
-    public bool Laeuft => Offene.Any(e => !Zustaende.IstEnde(e.Zustand) && e.Zustand != Zustand.Geparkt);
+    public bool IstGesperrt(Eintrag e) => e.Zustand == Zustand.Angehalten && e.Fehler == "D-4002" && Sperrgrund != null;
+    public bool Laeuft => Offene.Any(e => !Zustaende.IstEnde(e.Zustand) && e.Zustand != Zustand.Angehalten);
 
     public enum Symbolzustand { Ruhig, Laedt, Fehler, NichtAngemeldet }
     public Symbolzustand Symbol
@@ -279,8 +282,8 @@ sealed class Modell : INotifyPropertyChanged
         get
         {
             if (Firmen.Count == 0 || Firmen.Any(f => Tresor.Lies(f.Mandant) == null)) return Symbolzustand.NichtAngemeldet;
-            if (Offene.Any(e => e.Zustand == Zustand.Geparkt && e.Fehler != "D-4002")) return Symbolzustand.Fehler;
-            if (Offene.Any(e => e.Zustand is Zustand.Geparkt or Zustand.Abgelehnt)) return Symbolzustand.Fehler;
+            if (Offene.Any(e => e.Zustand == Zustand.Angehalten && e.Fehler != "D-4002")) return Symbolzustand.Fehler;
+            if (Offene.Any(e => e.Zustand is Zustand.Angehalten or Zustand.Abgelehnt)) return Symbolzustand.Fehler;
             if (Offene.Any(e => !Zustaende.IstEnde(e.Zustand))) return Symbolzustand.Laedt;
             return Symbolzustand.Ruhig;
         }
@@ -289,11 +292,11 @@ sealed class Modell : INotifyPropertyChanged
     {
         get
         {
-            int fehler = Offene.Count(e => e.Zustand is Zustand.Geparkt or Zustand.Abgelehnt);
-            int offen = Offene.Count(e => !Zustaende.IstEnde(e.Zustand) && e.Zustand != Zustand.Geparkt);
+            int fehler = Offene.Count(e => e.Zustand is Zustand.Angehalten or Zustand.Abgelehnt);
+            int offen = Offene.Count(e => !Zustaende.IstEnde(e.Zustand) && e.Zustand != Zustand.Angehalten);
             if (Firmen.Count == 0) return "Noch mit keiner Firma verbunden";
             if (Pausiert) return "Pausiert";
-            if (fehler > 0 && Offene.Where(e => e.Zustand is Zustand.Geparkt or Zustand.Abgelehnt).All(IstGesperrt))
+            if (fehler > 0 && Offene.Where(e => e.Zustand is Zustand.Angehalten or Zustand.Abgelehnt).All(IstGesperrt))
                 return "Hochladen ist aus";
             if (fehler > 0) return fehler == 1 ? "1 Datei braucht dich" : $"{fehler} Dateien brauchen dich";
             if (offen > 0)
@@ -536,10 +539,10 @@ sealed class Modell : INotifyPropertyChanged
     {
         // Stille Meldungen (Netz) zeigen sich nur in der Statuszeile, solange noch etwas auf einen neuen Versuch wartet.
         netzGestoert = meldungen.Any(m => FehlerTexte.Still(m.Nummer))
-            || (netzGestoert && Offene.Any(e => e.Zustand == Zustand.AufNeuenVersuch));
+            || (netzGestoert && Offene.Any(e => e.Zustand == Zustand.WartetAufNetz));
 
         var laut = meldungen.Where(m => !FehlerTexte.Still(m.Nummer)).ToList();
-        var welt = laut.LastOrDefault(m => m.Nummer == Fehlernummer.HochladenGesperrt);
+        var welt = laut.LastOrDefault(m => m.Nummer == Fehlernummer.D4002);
         if (welt != null) { Sperrgrund = welt.Text; Geaendert("Probleme"); }
         Geaendert("Statuszeile");
         if (laut.Count == 0) return;
@@ -566,11 +569,11 @@ sealed class Modell : INotifyPropertyChanged
     public async Task<string> Empfange(string adresse)
     {
         var verbindung = laufendeVerbindung;
-        if (verbindung == null) return Hinweis = FehlerTexte.Text(Fehlernummer.UrsprungUnbekannt);
+        if (verbindung == null) return Hinweis = FehlerTexte.Text(Fehlernummer.D4003);
         var pruefung = verbindung.Pruefe(adresse);
-        if (pruefung.Art == Verbindung.Art.Fremd) return Hinweis = FehlerTexte.Text(Fehlernummer.UrsprungUnbekannt);
+        if (pruefung.Art == Verbindung.Art.Fremd) return Hinweis = FehlerTexte.Text(Fehlernummer.D4003);
         laufendeVerbindung = null;
-        if (pruefung.Art == Verbindung.Art.Fehler) return Hinweis = FehlerTexte.Text(Fehlernummer.VerbindungAbgebrochen);
+        if (pruefung.Art == Verbindung.Art.Abgelaufen) return Hinweis = FehlerTexte.Text(Fehlernummer.D4004);
         try
         {
             var (token, konto) = await portal.LoeseEin(pruefung.Code, verbindung.Verifier, Geraetename);
@@ -578,12 +581,12 @@ sealed class Modell : INotifyPropertyChanged
         }
         catch (ApiFehler e)
         {
-            var text = e.Status == 401 ? FehlerTexte.Text(Fehlernummer.VerbindungAbgebrochen)
-                     : e.Status == 0 ? FehlerTexte.Text(Fehlernummer.ServerNichtErreichbar)
+            var text = e.Status == 401 ? FehlerTexte.Text(Fehlernummer.D4004)
+                     : e.Status == 0 ? FehlerTexte.Text(Fehlernummer.D3001)
                      : e.Meldung;
             return Hinweis = text;
         }
-        catch { return Hinweis = FehlerTexte.Text(Fehlernummer.UrsprungUnbekannt); }
+        catch { return Hinweis = FehlerTexte.Text(Fehlernummer.D4003); }
     }
 
     public static readonly bool Testbau =
@@ -618,7 +621,7 @@ sealed class Modell : INotifyPropertyChanged
 
         var name = konto.Tenant.Name ?? konto.User.Name;
         var firma = Firmen.FirstOrDefault(f => f.Mandant == mandant) ?? new Firma(mandant, name, System.IO.Path.Combine(Wurzel, Ordnername(name)));
-        try { firma.RichteEin(); firma.Upload.RichteEin(); } catch { return FehlerTexte.Text(Fehlernummer.OrdnerNichtBeschreibbar); }
+        try { firma.RichteEin(); firma.Upload.RichteEin(); } catch { return FehlerTexte.Text(Fehlernummer.D1006); }
 
         if (!Firmen.Any(f => f.Mandant == mandant)) Firmen.Add(firma);
         schlange.SetzeFort(mandant);
@@ -699,7 +702,7 @@ sealed class Modell : INotifyPropertyChanged
         var neu = firma with { Ordner = ordner };
         spiegler.GibFrei(firma); spiegler.Vergiss(firma.Mandant); eigene.Vergiss(firma.Mandant);
         try { neu.RichteEin(); neu.Upload.RichteEin(); }
-        catch { return "melvevel darf in diesem Ordner nicht schreiben. (" + FehlerTexte.Nummer(Fehlernummer.OrdnerNichtBeschreibbar) + ")"; }
+        catch { return "melvevel darf in diesem Ordner nicht schreiben. (" + FehlerTexte.Nummer(Fehlernummer.D1006) + ")"; }
 
         foreach (var e in schlange.Offene(firma.Mandant).Where(e => !Zustaende.IstEnde(e.Zustand))) schlange.Entferne(e.Id);   // der neue Ordner ist noch leer
 
@@ -802,7 +805,7 @@ sealed class Modell : INotifyPropertyChanged
         foreach (var f in Firmen)
         {
             int liegt = Offene.Count(e => e.Mandant == f.Mandant && !Zustaende.IstEnde(e.Zustand)
-                && e.Zustand != Zustand.Geparkt && e.Zustand != Zustand.Abgelehnt);
+                && e.Zustand != Zustand.Angehalten && e.Zustand != Zustand.Abgelehnt);
             if (liegt == 0) { UploadStapel.Remove(f.Mandant); continue; }
             var (groesste, ende) = UploadStapel.TryGetValue(f.Mandant, out var alt) ? alt : (0, 0);
             UploadStapel[f.Mandant] = (Math.Max(groesste, Math.Max(0, groesste - ende) + liegt), liegt);
@@ -820,7 +823,7 @@ sealed class Modell : INotifyPropertyChanged
     /// Dieser Eintrag ist hängen geblieben, weil er keinen Token mehr hat.
     public bool OhneVerbindung(Eintrag e)
     {
-        if (e.Zustand is Zustand.Abgeglichen or Zustand.VorhandenAbgeglichen or Zustand.Abgelehnt) return false;
+        if (e.Zustand is Zustand.Hochgeladen or Zustand.Dublette or Zustand.Abgelehnt) return false;
         var f = Firmen.FirstOrDefault(x => x.Mandant == e.Mandant);
         return f == null || Tresor.Lies(f.Mandant) == null;
     }
@@ -898,7 +901,7 @@ sealed class Modell : INotifyPropertyChanged
             Geaendert("Offene");
             StossAn();
         }
-        catch { Hinweis = FehlerTexte.Text(Fehlernummer.DateiNichtLesbar, "Datei"); }
+        catch { Hinweis = FehlerTexte.Text(Fehlernummer.D1001, "Datei"); }
     }
 
     public void VersucheErneut()
