@@ -38,7 +38,7 @@ static class Belege
                              : f.GrenzeBytes is { } g && d.Belegt(f) + inhalt.Length > g ? "Der Speicher ist voll."
                              : null;
                     if (nein is not null) { abgelehnt = true; ergebnisse.Add(new { name, sha256 = sha, status = "abgelehnt", grund = nein }); continue; }
-                    if (f.Ablage.FirstOrDefault(e => e.Art == "beleg" && e.Inhalt is { } b && Portal.Sha256(b) == sha) is { } schon)
+                    if (f.Ablage.FirstOrDefault(e => e.Art == "beleg" && e.Sha256 == sha) is { } schon)
                     {
                         f.Dubletten.Add(DateTime.UtcNow);
                         ergebnisse.Add(new { name, sha256 = sha, status = "dublette", id = schon.Id });
@@ -46,7 +46,7 @@ static class Belege
                     }
                     var neu = new Eintrag
                     {
-                        Id = d.NeueId(), Name = name, Mime = Art(inhalt), Inhalt = inhalt, Status = "in_arbeit",
+                        Id = d.NeueId(), Name = name, Mime = Art(inhalt), Inhalt = inhalt, Sha256 = sha, Status = "in_arbeit",
                         Angekommen = DateTime.UtcNow, Datum = DateTime.UtcNow.ToString("yyyy-MM-dd"),
                     };
                     f.Ablage.Add(neu);
@@ -116,7 +116,7 @@ static class Belege
                     {
                         art = e.Art, id = e.Id, name = e.Name, datum = e.Datum, partner = e.Partner, brutto = e.Brutto,
                         waehrung = e.Waehrung, status = e.Status, groesse = e.Inhalt?.Length, mime = e.Mime ?? "application/pdf",
-                        sha256 = e.Inhalt is { } b ? Portal.Sha256(b) : null, geaendert = Portal.Zeit(e.Geaendert),
+                        sha256 = e.Sha256, geaendert = Portal.Zeit(e.Geaendert),
                     }),
                     entfernt = s == 1 ? f.Entfernt.Where(x => x.Version > ab).Select(x => x.Schluessel) : [],
                     marke = $"{d.Lauf}-{f.Version}",

@@ -49,13 +49,14 @@ static class Cloud
                 var f = k.Firma;
                 if (!Gueltig(pfad)) return Portal.Fehler(422, "Diesen Namen kann Windows nicht speichern.");
                 var alt = An(f, pfad);
-                if (alt is { Ordner: true } || alt is not null && basis != Portal.Sha256(alt.Inhalt ?? []))
+                if (alt is { Ordner: true } || alt is not null && basis != alt.Sha256)
                     return Portal.Fehler(409, "Die Datei wurde inzwischen anderswo geändert.");
                 if (f.GrenzeBytes is { } g && d.Belegt(f) - (alt?.Inhalt?.Length ?? 0) + inhalt.Length > g)
                     return Portal.Fehler(507, "Der Speicher von melvevel Cloud ist voll.");
                 var x = alt ?? new Datei { Id = d.NeueId(), Pfad = pfad };
                 if (alt is null) f.Dateien.Add(x);
                 x.Inhalt = inhalt;
+                x.Sha256 = Portal.Sha256(inhalt);
                 x.Geaendert = DateTime.UtcNow;
                 f.DateiVersion++;
                 return Results.Json(new { eintrag = Json(x) });
@@ -152,7 +153,7 @@ static class Cloud
     {
         id = x.Id, pfad = x.Pfad, ordner = x.Ordner,
         groesse = x.Ordner ? (long?)null : x.Inhalt?.Length ?? 0,
-        sha256 = x.Ordner ? null : Portal.Sha256(x.Inhalt ?? []),
+        sha256 = x.Sha256,
         geaendert = Portal.Zeit(x.Geaendert),
     };
 

@@ -99,6 +99,8 @@ public sealed class Eintrag
     public string Status { get; set; } = "gebucht";
     public string? Mime { get; set; }
     [JsonIgnore] public byte[]? Inhalt { get; set; }
+    /// <summary>Beim Hochladen einmal berechnet, für Dubletten und die Ablageliste.</summary>
+    [JsonIgnore] public string? Sha256 { get; set; }
     [JsonIgnore] public DateTime? Angekommen { get; set; }
     [JsonIgnore] public DateTime Geaendert { get; set; } = DateTime.UtcNow;
     [JsonIgnore] public long Version { get; set; }
@@ -110,6 +112,7 @@ public sealed class Datei
     public string Pfad { get; set; } = "";
     public bool Ordner { get; set; }
     public byte[]? Inhalt { get; set; }
+    public string? Sha256 { get; set; }
     public DateTime Geaendert { get; set; } = DateTime.UtcNow;
     public DateTime? Geloescht { get; set; }
     /// <summary>Mit einem Ordner gelöscht: kommt nur mit ihm zurück.</summary>
