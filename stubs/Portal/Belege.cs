@@ -1,6 +1,6 @@
 /*
  * Portal stand-in (not the real portal): receipts, their processing status, originals, the archive
- * listing with change marks, and the month figures, all computed from what was seeded or uploaded.
+ * listing with change marks (and a deletion as the portal's web page makes it), and the month figures, all computed from what was seeded or uploaded.
  */
 using System.Globalization;
 
@@ -88,6 +88,18 @@ static class Belege
                         wartet = 0, fehler = 0, doppelt, abgelegt = 0,
                     },
                 });
+            }
+        });
+
+        // Was im Portal im Browser gelöscht wird: der Eintrag verschwindet, die Ablageliste meldet ihn als entfernt.
+        api.MapDelete("/ablage/{art}/{id:int}", (HttpRequest r, string art, int id) =>
+        {
+            lock (d.Sperre)
+            {
+                if (d.Wer(r) is not { } k) return Portal.Fehler(401, "Nicht angemeldet.");
+                if (k.Firma.Ablage.RemoveAll(e => e.Id == id && e.Art == art) == 0) return Portal.Fehler(404, "Nicht gefunden.");
+                k.Firma.Entfernt.Add(($"{art}:{id}", ++k.Firma.Version));
+                return Results.Ok(new { });
             }
         });
 
