@@ -23,10 +23,10 @@ sealed class Stubportal : IAsyncDisposable
         Client = new PortalClient(Adresse);
     }
 
-    public static async Task<Stubportal> Starte(string? sperre = null, string xml = "<Elster/>", params string[] mehr)
+    public static async Task<Stubportal> Starte(string? sperre = null, string xml = "<Elster/>", long? grenze = null, params string[] mehr)
     {
         var seed = Path.GetTempFileName();
-        File.WriteAllText(seed, Firma.Replace("SPERRE", sperre is null ? "" : $"\"sperrgrund\": \"{sperre}\",")
+        File.WriteAllText(seed, Firma.Replace("SPERRE", (sperre is null ? "" : $"\"sperrgrund\": \"{sperre}\",") + (grenze is null ? "" : $"\"grenze_bytes\": {grenze},"))
                                      .Replace("\"XML\"", System.Text.Json.JsonSerializer.Serialize(xml)));
         var app = PortalStandin.Portal.Baue(["--urls", "http://127.0.0.1:0", "--seed", seed, "--verarbeitung", "0", .. mehr]);
         await app.StartAsync();
