@@ -75,6 +75,11 @@ public class EigeneTests
         Assert.Equal(0, (await l.Runde(freigegeben: true)).LoeschungenOffen);
         Assert.Equal(["6.txt"], (await l.ImPortal()).Select(s => s.Pfad));
         Assert.Equal(["6.txt"], l.Lokal());
+
+        // Ist der Ordner ganz leer, gilt nichts als gelöscht: die Datei kommt zurück.
+        File.Delete(Path.Combine(l.Cloud, "6.txt"));
+        Assert.Equal(1, (await l.Runde()).Geladen);
+        Assert.Equal(["6.txt"], l.Lokal());
     }
 
     [Fact]
@@ -114,5 +119,28 @@ public class EigeneTests
         Assert.Equal("HTTP 401", (await l.Eigene.Abgleich(l.Firma, "abgelaufen")).Fehler);
         var fremd = new Firma("8", "Andere", l.Firma.Ordner);
         Assert.Equal(FehlerTexte.Nummer(Fehlernummer.D1004), (await l.Eigene.Abgleich(fremd, l.Token)).Fehler);
+    }
+
+    [Fact]
+    public async Task Aus_dem_Papierkorb_Wiederhergestelltes_kommt_zurueck()
+    {
+        await using var p = await Stubportal.Starte();
+        var l = await Richte(p);
+        Directory.CreateDirectory(l.Cloud);
+        File.WriteAllText(Path.Combine(l.Cloud, "brief.txt"), "Brief");
+        File.WriteAllText(Path.Combine(l.Cloud, "bleibt.txt"), "");
+        await l.Runde();
+        File.Delete(Path.Combine(l.Cloud, "brief.txt"));
+        await l.Runde();
+
+        // Wie Modell.StelleWiederHer: wiederherstellen, die Liste neu lesen, abgleichen.
+        var eintrag = Assert.Single(await p.Client.Papierkorb(l.Token));
+        Assert.Equal(("brief.txt", 5L), (eintrag.Pfad, eintrag.Groesse));
+        await p.Client.Wiederherstellen(eintrag.Id, l.Token);
+        l.Eigene.LiesNeu(l.Firma.Mandant);
+        Assert.Equal(1, (await l.Runde()).Geladen);
+        Assert.Equal("Brief", File.ReadAllText(Path.Combine(l.Cloud, "brief.txt")));
+        Assert.Empty(await p.Client.Papierkorb(l.Token));
+        Assert.Equal(404, (await Assert.ThrowsAsync<ApiFehler>(() => p.Client.Wiederherstellen(eintrag.Id, l.Token))).Status);
     }
 }
