@@ -115,4 +115,18 @@ public class SpieglerTests
         Assert.Equal("HTTP 401", spiegler.StandVon("7").Fehler);
         Assert.Single(Dateien(firma));
     }
+
+    [Fact]
+    public async Task Gedrosselt_bleibt_der_Rest_fuer_den_naechsten_Lauf()
+    {
+        await using var p = await Stubportal.Starte();
+        var token = await p.Token();
+        await LadeHoch(p, token, "tanken.pdf", "application/pdf", "%PDF-1.4 Tanken"u8.ToArray());
+        var firma = NeueFirma(p);
+        var spiegler = new Spiegler(p.Client, p.Ordner, null, 90, new Drossel(1));
+
+        await spiegler.Abgleich(firma, token);
+        Assert.Single(Dateien(firma));
+        Assert.Equal([false, true], spiegler.Uebersicht(firma, []).Select(d => d.Lokal).Order());
+    }
 }
