@@ -1,6 +1,7 @@
 /*
  * Portal stand-in (not the real portal): receipts, their processing status, originals, the archive
- * listing with change marks (and a deletion as the portal's web page makes it), and the month figures, all computed from what was seeded or uploaded.
+ * listing with change marks (and a deletion as the portal's web page makes it), and the month
+ * figures, all computed from what was seeded or uploaded.
  */
 using System.Globalization;
 

@@ -27,6 +27,7 @@ public class EigeneTests
         var firma = new Firma("7", "Testfirma", Path.Combine(p.Ordner, "Testfirma"));
         firma.RichteEin();
         var daten = Directory.CreateDirectory(Path.Combine(p.Ordner, "daten")).FullName;
+        Directory.CreateDirectory(Path.Combine(firma.Ordner, "melvevel Cloud"));
         return new(p, await p.Token(), firma, new EigeneAbgleich(p.Client, daten), daten);
     }
 
@@ -35,7 +36,6 @@ public class EigeneTests
     {
         await using var p = await Stubportal.Starte();
         var l = await Richte(p);
-        Directory.CreateDirectory(l.Cloud);
         File.WriteAllText(Path.Combine(l.Cloud, "notiz.txt"), "lokal");
         await l.ImPortalAblegen("Verträge/miete.txt", "aus dem Portal");
 
@@ -55,7 +55,6 @@ public class EigeneTests
     {
         await using var p = await Stubportal.Starte();
         var l = await Richte(p);
-        Directory.CreateDirectory(l.Cloud);
         foreach (var n in new[] { "1", "2", "3", "4", "5", "6" })
             File.WriteAllText(Path.Combine(l.Cloud, n + ".txt"), n);
         Assert.Equal(6, (await l.Runde()).Hochgeladen);
@@ -87,7 +86,6 @@ public class EigeneTests
     {
         await using var p = await Stubportal.Starte();
         var l = await Richte(p);
-        Directory.CreateDirectory(l.Cloud);
         var plan = Path.Combine(l.Cloud, "plan.txt");
         File.WriteAllText(plan, "eins");
         await l.Runde();
@@ -106,7 +104,6 @@ public class EigeneTests
     {
         await using var p = await Stubportal.Starte(grenze: 10);
         var l = await Richte(p);
-        Directory.CreateDirectory(l.Cloud);
         File.WriteAllText(Path.Combine(l.Cloud, "gross.txt"), "mehr als zehn Bytes");
         File.WriteAllText(Path.Combine(l.Cloud, "Notiz."), "x");
 
@@ -126,7 +123,6 @@ public class EigeneTests
     {
         await using var p = await Stubportal.Starte();
         var l = await Richte(p);
-        Directory.CreateDirectory(l.Cloud);
         File.WriteAllText(Path.Combine(l.Cloud, "brief.txt"), "Brief");
         File.WriteAllText(Path.Combine(l.Cloud, "bleibt.txt"), "");
         await l.Runde();

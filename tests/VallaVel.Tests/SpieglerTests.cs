@@ -3,14 +3,6 @@ namespace VallaVel.Tests;
 
 public class SpieglerTests
 {
-    static async Task<int> LadeHoch(Stubportal p, string token, string name, string mime, byte[] inhalt)
-    {
-        var pfad = Path.Combine(p.Ordner, name);
-        File.WriteAllBytes(pfad, inhalt);
-        var hash = Format.Sha256(pfad);
-        return (await p.Client.LadeHoch([new Uploaddatei(name, mime, pfad, hash)], token))[hash].Id!.Value;
-    }
-
     static string[] Dateien(Firma f) =>
         Spiegel.SpiegelOrdner.Where(o => Directory.Exists(Path.Combine(f.Ordner, o)))
             .SelectMany(o => Directory.EnumerateFiles(Path.Combine(f.Ordner, o), "*", SearchOption.AllDirectories))
@@ -36,8 +28,8 @@ public class SpieglerTests
     {
         await using var p = await Stubportal.Starte();
         var token = await p.Token();
-        var beleg = await LadeHoch(p, token, "tanken.pdf", "application/pdf", "%PDF-1.4 Tanken"u8.ToArray());
-        await LadeHoch(p, token, "foto.jpg", "image/jpeg", [0xFF, 0xD8, 0xFF, 1, 2, 3]);
+        var beleg = await p.LadeHoch(token, "tanken.pdf", "application/pdf", "%PDF-1.4 Tanken"u8.ToArray());
+        await p.LadeHoch(token, "foto.jpg", "image/jpeg", [0xFF, 0xD8, 0xFF, 1, 2, 3]);
         var firma = NeueFirma(p);
         var spiegler = new Spiegler(p.Client, p.Ordner);
         var heute = DateTime.UtcNow.ToString("yyyy-MM-dd");
@@ -100,7 +92,7 @@ public class SpieglerTests
     {
         await using var p = await Stubportal.Starte();
         var token = await p.Token();
-        await LadeHoch(p, token, "tanken.pdf", "application/pdf", "%PDF-1.4 Tanken"u8.ToArray());
+        await p.LadeHoch(token, "tanken.pdf", "application/pdf", "%PDF-1.4 Tanken"u8.ToArray());
         var firma = NeueFirma(p);
         await new Spiegler(p.Client, p.Ordner).Abgleich(firma, token);
         Assert.Equal(2, Dateien(firma).Length);
@@ -121,7 +113,7 @@ public class SpieglerTests
     {
         await using var p = await Stubportal.Starte();
         var token = await p.Token();
-        await LadeHoch(p, token, "tanken.pdf", "application/pdf", "%PDF-1.4 Tanken"u8.ToArray());
+        await p.LadeHoch(token, "tanken.pdf", "application/pdf", "%PDF-1.4 Tanken"u8.ToArray());
         var firma = NeueFirma(p);
         var spiegler = new Spiegler(p.Client, p.Ordner, null, 90, new Drossel(1));
 

@@ -35,6 +35,15 @@ sealed class Stubportal : IAsyncDisposable
 
     public async Task<string> Token() => (await Client.Anmelden("a@t.test", "pw", "Test")).Token;
 
+    /// Lädt einen Beleg hoch, wie der Ablauf es tut, und gibt seine Id im Portal.
+    public async Task<int> LadeHoch(string token, string name, string mime, byte[] inhalt)
+    {
+        var pfad = Path.Combine(Ordner, name);
+        File.WriteAllBytes(pfad, inhalt);
+        var hash = Format.Sha256(pfad);
+        return (await Client.LadeHoch([new Uploaddatei(name, mime, pfad, hash)], token))[hash].Id!.Value;
+    }
+
     public async ValueTask DisposeAsync()
     {
         await app.DisposeAsync();

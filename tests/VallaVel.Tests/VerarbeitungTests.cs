@@ -8,14 +8,8 @@ public class VerarbeitungTests
     {
         await using var p = await Stubportal.Starte(mehr: ["--verarbeitung", "1"]);
         var token = await p.Token();
-        var dateien = new[] { ("tanken.pdf", "application/pdf", "%PDF-1.4 Tanken"u8.ToArray()), ("foto.jpg", "image/jpeg", new byte[] { 0xFF, 0xD8, 0xFF }) }
-            .Select(d =>
-            {
-                var pfad = Path.Combine(p.Ordner, d.Item1);
-                File.WriteAllBytes(pfad, d.Item3);
-                return new Uploaddatei(d.Item1, d.Item2, pfad, Format.Sha256(pfad));
-            }).ToList();
-        await p.Client.LadeHoch(dateien, token);
+        await p.LadeHoch(token, "tanken.pdf", "application/pdf", "%PDF-1.4 Tanken"u8.ToArray());
+        await p.LadeHoch(token, "foto.jpg", "image/jpeg", [0xFF, 0xD8, 0xFF]);
 
         var vorher = await p.Client.BelegStatus(token, null);
         Assert.Equal("2 Belege in Arbeit, gerade: tanken.pdf wird gelesen, noch etwa 1 Minute", Verarbeitung.InArbeit(vorher));
