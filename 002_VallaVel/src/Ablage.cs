@@ -84,7 +84,8 @@ public sealed record AblageSeite(List<AblageEintrag> Eintraege, List<string> Ent
 {
     public static AblageSeite Lies(string json)
     {
-        var w = JsonDocument.Parse(json).RootElement;
+        using var dokument = JsonDocument.Parse(json);
+        var w = dokument.RootElement;
         var eintraege = new List<AblageEintrag>();
         // Only the first of the two fields that holds an array is read; the break keeps a second
         // list from being appended as well.
@@ -178,16 +179,17 @@ public static class Ablagebaum
         }
 
         // Zwei Eintraege mit demselben Namen heissen im selben Ordner nicht gleich.
-        string Eindeutig(string name, string eltern, int id)
+        string Eindeutig(string name, string eltern, AblageEintrag e)
         {
             // Names are tracked per parent and compared without case, so "A.pdf" and "a.pdf"
-            // clash. A clashing name gets the id before its extension, e.g. id 42 turns "Foo.pdf"
-            // into "Foo (42).pdf".
+            // clash. A clashing name gets the id before the extension Anzeigename added, e.g. id
+            // 42 turns "Foo.pdf" into "Foo (42).pdf"; a dot in the amount is no extension.
             if (!namen.TryGetValue(eltern, out var schon))
                 namen[eltern] = schon = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             var n = name;
+            var endung = EndungFuer(e);
             if (schon.Contains(n))
-                n = $"{Path.GetFileNameWithoutExtension(name)} ({id}){Path.GetExtension(name)}";
+                n = endung.Length > 0 ? $"{name[..^(endung.Length + 1)]} ({e.Id}).{endung}" : $"{name} ({e.Id})";
             schon.Add(n);
             return n;
         }
@@ -212,7 +214,7 @@ public static class Ablagebaum
 
             // The node version is the change stamp, else the hash, else "1".
             var stand = e.Geaendert ?? e.Sha256 ?? "1";
-            alle[e.Schluessel] = new Knoten(e.Schluessel, eltern, Eindeutig(Anzeigename(e), eltern, e.Id),
+            alle[e.Schluessel] = new Knoten(e.Schluessel, eltern, Eindeutig(Anzeigename(e), eltern, e),
                 false, e, stand);
 
             // Only receipts with an open status get this extra node, so they appear both in their
@@ -222,7 +224,7 @@ public static class Ablagebaum
             {
                 var kante = Knoten.ZuKlaeren;
                 alle[$"offen:{e.Id}"] = new Knoten($"offen:{e.Id}", kante,
-                    Eindeutig(Anzeigename(e), kante, e.Id), false, e, stand);
+                    Eindeutig(Anzeigename(e), kante, e), false, e, stand);
             }
         }
 

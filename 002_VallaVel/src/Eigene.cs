@@ -332,22 +332,25 @@ public static class Eigene
         // Was nur hier neu liegt, geht hinauf; ein zweiter Pfad mit demselben
         // Schlüssel bekommt einen Konfliktnamen.
         var konflikt = new HashSet<string>();
-        // konflikt holds the keys already claimed in this pass. The first local path at a key that
-        // is already paired or already on the server claims that key and is skipped. A later path
-        // at a claimed key, such as "notiz.txt" after "Notiz.txt" (ordinal order puts capitals
-        // first), is renamed to a free conflict name and, if it is a file, uploaded under that
-        // name.
-        foreach (var l in lokal.OrderBy(l => l.Pfad, StringComparer.Ordinal))
+        // konflikt holds the keys already claimed in this pass. The path the earlier passes paired
+        // (lokalNachPfad's entry, visited first) claims its key and is skipped, and so does a
+        // folder at a key already on the server. A new file at such a key gives way: it is
+        // renamed at the head of the plan, before any move onto its path, and uploaded under its
+        // conflict name. A later path at a claimed key, such as "notiz.txt" after "Notiz.txt"
+        // (ordinal order puts capitals first), is renamed to a free conflict name and, if it is a
+        // file, uploaded under that name.
+        foreach (var l in lokal.OrderBy(l => lokalNachPfad[l.Schluessel] != l).ThenBy(l => l.Pfad, StringComparer.Ordinal))
         {
             if (verbraucht.Contains(l.Schluessel) && konflikt.Add(l.Schluessel)) continue;
-            if (serverNachPfad.ContainsKey(l.Schluessel) && konflikt.Add(l.Schluessel)) continue;
-            if (konflikt.Contains(l.Schluessel))
+            var weicht = !l.Ordner && serverNachPfad.ContainsKey(l.Schluessel);
+            if (!weicht && serverNachPfad.ContainsKey(l.Schluessel) && konflikt.Add(l.Schluessel)) continue;
+            if (weicht || konflikt.Contains(l.Schluessel))
             {
                 var a = KonfliktName(l.Pfad, belegt.Contains);
                 // Adding the new key to belegt makes the next duplicate of the same name get the
                 // following number instead of the same name.
                 belegt.Add(Schluessel(a));
-                aktionen.Add(new Aktion.LokalVerschieben(l.Pfad, a));
+                aktionen.Insert(weicht ? 0 : aktionen.Count, new Aktion.LokalVerschieben(l.Pfad, a));
                 if (!l.Ordner) aktionen.Add(new Aktion.Hochladen(a, null));
             }
             else

@@ -398,8 +398,8 @@ public sealed class EigeneAbgleich
           try
           {
             await _portal.DateiLaden(id, token, temp);
-            // Clears attributes such as read-only before the move replaces the target.
-            File.SetAttributes(temp, FileAttributes.Normal);
+            // Clears attributes such as read-only on the target before the move replaces it.
+            if (File.Exists(ziel)) File.SetAttributes(ziel, FileAttributes.Normal);
             File.Move(temp, ziel, true);
             Merken(id, pfad, serverNachId.GetValueOrDefault(id));
             bericht.Geladen++;
@@ -442,10 +442,10 @@ public sealed class EigeneAbgleich
           break;
 
         case Eigene.Aktion.ServerLoeschen(var id, _):
-          // With portal deletes off and few deletions, each one is counted as pending. With many
-          // unconfirmed, the total was set earlier, so it is not counted again. A skipped delete
-          // keeps its base entry.
-          if (!loeschenImPortal || viele && !bestaetigt) { if (viele) break; bericht.LoeschungenOffen++; break; }
+          // With portal deletes off, each one is counted as pending. With many unconfirmed, the
+          // total was set earlier, so it is not counted again. A skipped delete keeps its base
+          // entry.
+          if (!loeschenImPortal || viele && !bestaetigt) { if (viele && !bestaetigt) break; bericht.LoeschungenOffen++; break; }
           if (!_drossel.Darf()) break;
           try { await _portal.DateiLoeschen(id, token); neueBasis.Remove(id); }
           catch { /* beim nächsten Mal */ }

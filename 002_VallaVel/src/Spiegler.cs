@@ -63,7 +63,7 @@ public sealed class Spiegler
     // Alle Ziele mit ihrem Stand auf der Platte.
     public List<Datei> Uebersicht(Firma firma, IReadOnlyCollection<string> ausgeschlossen)
     {
-        var reg = Lies(firma.Mandant);
+        var reg = Lies(firma.Mandant) ?? new();
         var ziele = alleZiele.TryGetValue(firma.Mandant, out var gecached)
             ? gecached
             : Spiegel.Ziele(reg.Eintraege);
@@ -119,7 +119,8 @@ public sealed class Spiegler
     private async Task AbgleichIntern(Firma firma, string token, IReadOnlyCollection<string> ausgeschlossen,
         Action fortschritt)
     {
-        var reg = Lies(firma.Mandant);
+        // A register that can't be read right now ends the run before anything counts as foreign.
+        if (Lies(firma.Mandant) is not { } reg) return;
         // Entries are keyed by Schluessel so later pages can overwrite or remove them.
         var nach = reg.Eintraege.ToDictionary(e => e.Schluessel);
         var seite = 1;
@@ -194,15 +195,17 @@ public sealed class Spiegler
             // gefaelschter Pfad den Spiegler ausserhalb seiner Ablage schreiben lassen.
             Directory.CreateDirectory(Path.GetDirectoryName(Voll(wurzel, hin))!);
             schutz.Entsperre(Voll(wurzel, von));
+            // An outdated version at the target is replaced, as a download would replace it.
+            schutz.Entsperre(Voll(wurzel, hin));
             try
             {
-                File.Move(Voll(wurzel, von), Voll(wurzel, hin));
+                File.Move(Voll(wurzel, von), Voll(wurzel, hin), true);
                 schutz.SperreDatei(Voll(wurzel, hin));
                 reg.Merk[hin] = reg.Merk[von];
+                // The old path's entry goes only with a move that succeeded.
+                reg.Merk.Remove(von);
             }
             catch { /* Die Datei bleibt an der alten Stelle. */ }
-            // The old path's entry is removed whether or not the move succeeded.
-            reg.Merk.Remove(von);
         }
         foreach (var d in plan.Loeschen.Where(HatZulaessigenPfad))
         {
@@ -453,10 +456,13 @@ public sealed class Spiegler
 
     private string DateiVon(string m) => Path.Combine(daten, $"spiegel-{m}.json");
 
-    private Gespeichert Lies(string m)
+    private Gespeichert? Lies(string m)
     {
-        // A missing, unreadable or null-deserializing register yields an empty one.
+        // A missing, malformed or null-deserializing register yields an empty one; one that is
+        // there but can't be read now (locked, no access) yields null.
         try { return JsonSerializer.Deserialize<Gespeichert>(File.ReadAllText(DateiVon(m))) ?? new(); }
+        catch (Exception e) when (e is UnauthorizedAccessException
+            || e is IOException and not (FileNotFoundException or DirectoryNotFoundException)) { return null; }
         catch { return new(); }
     }
 

@@ -97,6 +97,14 @@ public class EigeneTests
         Assert.Equal("im Portal geändert", File.ReadAllText(plan));
         Assert.Equal("hier geändert", File.ReadAllText(Path.Combine(l.Cloud, "plan (Konflikt PC).txt")));
         Assert.Equal(["plan (Konflikt PC).txt", "plan.txt"], (await l.ImPortal()).Select(s => s.Pfad));
+
+        // Zieht das Portal eine Datei dorthin um, wo hier eine neue liegt, weicht die neue.
+        File.WriteAllText(Path.Combine(l.Cloud, "neu.txt"), "nur hier");
+        await p.Client.DateiVerschieben((await l.ImPortal()).Single(s => s.Pfad == "plan.txt").Id, "neu.txt", l.Token);
+        await l.Runde();
+        Assert.Equal("im Portal geändert", File.ReadAllText(Path.Combine(l.Cloud, "neu.txt")));
+        Assert.Equal("nur hier", File.ReadAllText(Path.Combine(l.Cloud, "neu (Konflikt PC).txt")));
+        Assert.Equal(["neu (Konflikt PC).txt", "neu.txt", "plan (Konflikt PC).txt"], (await l.ImPortal()).Select(s => s.Pfad));
     }
 
     [Fact]

@@ -85,6 +85,42 @@ public class SpieglerTests
         Assert.Equal(original, File.ReadAllBytes(rechnung));
         Assert.Equal("fremd", File.ReadAllText(Path.Combine(firma.Ordner, "Upload", "quittung.pdf")));
         Assert.Single(Dateien(firma));
+
+        // Ist das Register gerade gesperrt, gilt das Gespiegelte nicht als fremd.
+        using (File.Open(Path.Combine(p.Ordner, "spiegel-7.json"), FileMode.Open, FileAccess.Read, FileShare.None))
+            await spiegler.Abgleich(firma, token);
+        Assert.Single(Directory.GetFiles(Path.Combine(firma.Ordner, "Upload")));
+        Assert.Single(Dateien(firma));
+    }
+
+    [Fact]
+    public async Task Ein_Beleg_rueckt_an_die_Stelle_des_geloeschten_und_ein_gescheiterter_Umzug_bleibt_gemerkt()
+    {
+        await using var p = await Stubportal.Starte();
+        var token = await p.Token();
+        var a = await p.LadeHoch(token, "a.pdf", "application/pdf", "%PDF-1.4 A"u8.ToArray());
+        var b = await p.LadeHoch(token, "b.pdf", "application/pdf", "%PDF-1.4 B"u8.ToArray());
+        await p.LadeHoch(token, "c.pdf", "application/pdf", "%PDF-1.4 C"u8.ToArray());
+        var firma = NeueFirma(p);
+        var spiegler = new Spiegler(p.Client, p.Ordner);
+        var heute = DateTime.UtcNow.ToString("yyyy-MM-dd");
+        var erster = Path.Combine(firma.Ordner, "Belege", heute[..4], heute[5..7], heute + ".pdf");
+        await spiegler.Abgleich(firma, token);
+
+        // Gleichnamige Belege: der nächste zieht auf den Platz des gelöschten.
+        await LoescheImPortal(p, token, "beleg", a);
+        await spiegler.Abgleich(firma, token);
+        Assert.Equal("%PDF-1.4 B", File.ReadAllText(erster));
+
+        // Steht dort etwas im Weg, bleibt der dritte an seiner Stelle gemerkt und zieht beim nächsten Mal um.
+        await LoescheImPortal(p, token, "beleg", b);
+        File.Delete(erster);
+        Directory.CreateDirectory(erster);
+        await spiegler.Abgleich(firma, token);
+        Directory.Delete(erster);
+        await spiegler.Abgleich(firma, token);
+        Assert.Equal("%PDF-1.4 C", File.ReadAllText(erster));
+        Assert.False(Directory.Exists(Path.Combine(firma.Ordner, "Upload")));
     }
 
     [Fact]
