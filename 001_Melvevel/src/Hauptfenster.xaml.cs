@@ -77,8 +77,9 @@ public partial class Hauptfenster : Window
         Activated += async (_, _) => await modell.LadeElster();
         // This handler only redraws the recent list; other views change only through
         // PropertyChanged.
-        modell.Verlauf.CollectionChanged += (_, _) => ZeigeListe();
-        Closed += (_, _) => modell.PropertyChanged -= Geaendert;
+        System.Collections.Specialized.NotifyCollectionChangedEventHandler liste = (_, _) => ZeigeListe();
+        modell.Verlauf.CollectionChanged += liste;
+        Closed += (_, _) => { modell.PropertyChanged -= Geaendert; modell.Verlauf.CollectionChanged -= liste; };
         // DragEnter and DragOver both pass an=true so the highlight is reapplied while the pointer
         // moves; DragLeave and Drop clear it.
         DragEnter += (_, e) => Ziehen(e, true);
@@ -312,7 +313,7 @@ public partial class Hauptfenster : Window
     /// </summary>
     private void Markiere(bool an)
     {
-        AblageTitel.Text = an ? "Loslassen zum Hochladen" : "Belege hierher ziehen";
+        AblageTitel.Text = an ? "Loslassen zum Hochladen" : modell.Statuszeile == "Hochladen ist aus" ? "Hochladen ist aus" : "Belege hierher ziehen";
         Ablage.Background = (Brush)FindResource(an ? "BlauHell" : "Flaeche");
         Ablage.BorderBrush = (Brush)FindResource(an ? "Blau" : "Rand");
         Ablage.BorderThickness = new Thickness(an ? 2 : 1);

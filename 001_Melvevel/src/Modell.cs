@@ -86,7 +86,7 @@ sealed class Modell : INotifyPropertyChanged
     private readonly Dictionary<string, DateTime> statusAbgefragt = new();
     public List<Eintrag> Offene { get; private set; } = new();
     public Dictionary<string, Monatsblick> MonatsZahlen { get; } = new();
-    private readonly Dictionary<string, DateTime> monatAbgefragt = new();
+    private readonly ConcurrentDictionary<string, DateTime> monatAbgefragt = new();
     private readonly ConcurrentDictionary<string, bool> gesperrt = new();
 
     // ELSTER: was je Firma zu erledigen ist. Das Senden läuft
@@ -98,7 +98,7 @@ sealed class Modell : INotifyPropertyChanged
     public int? ElsterSendet { get; private set; } // welcher Auftrag gerade unterwegs ist
     // Endgültig gesendet, aber die Rückmeldung ans Portal hat nicht geklappt.
     // Nachholen statt nochmal an ELSTER – die Meldung geht dort raus.
-    private readonly Dictionary<int, (ElsterErgebnis Ergebnis, Firma Firma)> elsterNachzuholen = new();
+    private readonly ConcurrentDictionary<int, (ElsterErgebnis Ergebnis, Firma Firma)> elsterNachzuholen = new();
 
     /// Abholstand – was aus der letzten Ablage noch unterwegs ist.
     public record AblageStandDaten(double Anteil, string Text, bool Fehler, bool Fertig);
@@ -442,9 +442,9 @@ sealed class Modell : INotifyPropertyChanged
             try
             {
                 await portal.ElsterErgebnisMelden(id, ergebnis, token);
-                elsterNachzuholen.Remove(id);
+                elsterNachzuholen.TryRemove(id, out _);
             }
-            catch (ApiFehler e) when (e.Status == 409) { elsterNachzuholen.Remove(id); }
+            catch (ApiFehler e) when (e.Status == 409) { elsterNachzuholen.TryRemove(id, out _); }
             catch { }
         }
     }

@@ -1,7 +1,7 @@
 /*
  * Builds a folder tree of at most three levels (top folder, subfolder, month) from a flat list of
  * files with slash-separated paths. Baue files each file into up to three dictionaries keyed by
- * path prefix. Zaehle updates every node the file touches. MitKindern then replaces a parent's
+ * path prefix. Zaehle updates every node the file touches. MitKindern then joins a parent's
  * selection flags with values derived from its children. The result follows the order of
  * SpiegelOrdner and adds empty placeholder nodes for folders that have no files.
  */
@@ -155,11 +155,12 @@ internal sealed class Ordnerknoten
     {
         // A node without children keeps the flags Zaehle counted, and its Kinder stays null.
         // Example: children An and Aus give Gewaehlt false and EtwasGewaehlt true, so the parent
-        // shows Teilweise.
+        // shows Teilweise. The children's flags join the node's own, so an unselected file
+        // directly in the node keeps it Teilweise.
         if (kinder.Count > 0)
         {
-            knoten.Gewaehlt = kinder.All(k => k.Gewaehlt);
-            knoten.EtwasGewaehlt = kinder.Any(k => k.EtwasGewaehlt);
+            knoten.Gewaehlt &= kinder.All(k => k.Gewaehlt);
+            knoten.EtwasGewaehlt |= kinder.Any(k => k.EtwasGewaehlt);
             knoten.Kinder = kinder;
         }
         return knoten;

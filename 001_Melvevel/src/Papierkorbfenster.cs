@@ -69,14 +69,16 @@ internal sealed class Papierkorbfenster : Window
         Content = rahmen;
 
         // The model may raise this event off the UI thread, so the rebuild is marshalled through
-        // the Dispatcher.
-        modell.PropertyChanged += (_, e) =>
+        // the Dispatcher. The handler goes when the window closes.
+        System.ComponentModel.PropertyChangedEventHandler papierkorb = (_, e) =>
         {
             if (e.PropertyName == "Papierkorb")
             {
                 Dispatcher.Invoke(Baue);
             }
         };
+        modell.PropertyChanged += papierkorb;
+        Closed += (_, _) => modell.PropertyChanged -= papierkorb;
 
         // Baue runs first, so each company shows "Leer." until its data arrives. The loads are
         // awaited in sequence, and ToList takes a snapshot so changes to Firmen during an await do
