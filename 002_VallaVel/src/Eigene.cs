@@ -343,7 +343,7 @@ public static class Eigene
         {
             if (verbraucht.Contains(l.Schluessel) && konflikt.Add(l.Schluessel)) continue;
             var weicht = !l.Ordner && serverNachPfad.ContainsKey(l.Schluessel);
-            if (!weicht && serverNachPfad.ContainsKey(l.Schluessel) && konflikt.Add(l.Schluessel)) continue;
+            if (l.Ordner && serverNachPfad.ContainsKey(l.Schluessel) && konflikt.Add(l.Schluessel)) continue;
             if (weicht || konflikt.Contains(l.Schluessel))
             {
                 var a = KonfliktName(l.Pfad, belegt.Contains);
