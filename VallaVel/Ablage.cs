@@ -52,7 +52,7 @@ public sealed record AblageEintrag(string Art, int Id, string Name, string? Datu
     {
         // A property that is missing, null or not a JSON string gives null instead of throwing.
         return e.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.String
-            ? v.GetString() : (string?)null;
+            ? v.GetString() : null;
     }
 
     static long? Ganz(JsonElement e, string n)
@@ -222,9 +222,8 @@ public static class Ablagebaum
             // case-sensitive.
             if (e.Art == "beleg" && e.Status is { } s && OffeneStatus.Contains(s))
             {
-                var kante = Knoten.ZuKlaeren;
-                alle[$"offen:{e.Id}"] = new Knoten($"offen:{e.Id}", kante,
-                    Eindeutig(Anzeigename(e), kante, e), false, e, stand);
+                alle[$"offen:{e.Id}"] = new Knoten($"offen:{e.Id}", Knoten.ZuKlaeren,
+                    Eindeutig(Anzeigename(e), Knoten.ZuKlaeren, e), false, e, stand);
             }
         }
 

@@ -172,8 +172,8 @@ public sealed class Ablauf
             try { File.Delete(kopie); } catch { /* Aufräumung nach dem Kopierfehler: bestmöglich */ }
             // The low 16 bits of HResult hold the Win32 error code; 0x27 and 0x70 are the two
             // disk-full codes.
-            var plattmacht = (io.HResult & 0xFFFF) is 0x27 or 0x70;               // Laufwerk voll
-            Fehler(plattmacht ? Fehlernummer.D1005 : Fehlernummer.D1001, name);
+            var voll = (io.HResult & 0xFFFF) is 0x27 or 0x70;               // Laufwerk voll
+            Fehler(voll ? Fehlernummer.D1005 : Fehlernummer.D1001, name);
             // Copy errors lead to a retry after the report, so the file is not moved away.
             NichtFertig(id, alt, gesehen, pfad, firma);
             return;
@@ -245,7 +245,7 @@ public sealed class Ablauf
             if (token is null) { foreach (var e in offen) schlange.Setze(e.Id, Zustand.Angehalten, FehlerTexte.Nummer(Fehlernummer.D4001), 0, 0, null, Jetzt); Fehler(Fehlernummer.D4001, firma: firma.Name); return; }
             while (offen.Count > 0)
             {
-                var stapel = new List<Eintrag>(); var b = 0L; var namen = new HashSet<string>(); var haengt = new HashSet<string>();
+                var stapel = new List<Eintrag>(); var bytes = 0L; var namen = new HashSet<string>(); var inhalte = new HashSet<string>();
                 var rest = new List<Eintrag>();
                 foreach (var e in offen)
                 {
@@ -253,8 +253,8 @@ public sealed class Ablauf
                     // MiB, so it is then sent alone. Example: 30, 15 and 5 MiB give a batch of 30
                     // + 5, and the 15 MiB file goes to the next round. A missing hash counts as
                     // "", so only one entry without a hash fits per batch.
-                    if (stapel.Count < 20 && (stapel.Count == 0 || b + e.Groesse <= 40L * 1024 * 1024)
-                        && !namen.Contains(e.Name) && !haengt.Contains(e.Hash ?? "")) { stapel.Add(e); b += e.Groesse; namen.Add(e.Name); haengt.Add(e.Hash ?? ""); }
+                    if (stapel.Count < 20 && (stapel.Count == 0 || bytes + e.Groesse <= 40L * 1024 * 1024)
+                        && !namen.Contains(e.Name) && !inhalte.Contains(e.Hash ?? "")) { stapel.Add(e); bytes += e.Groesse; namen.Add(e.Name); inhalte.Add(e.Hash ?? ""); }
                     else rest.Add(e);
                 }
                 // A failed batch ends the whole run; the entries not yet sent keep their state for
@@ -324,10 +324,10 @@ public sealed class Ablauf
         }
         catch (ApiFehler ex)
         {
-            var plattmacht = ex.Status == 429;                                      // zu viele Anfragen
+            var zuViele = ex.Status == 429;                                      // zu viele Anfragen
             // 429 is checked first, then status 500 or above, then timeout, and any other status
             // falls back to D3001.
-            var n = plattmacht ? Fehlernummer.D3004 : ex.Status >= 500 ? Fehlernummer.D3002 : ex.Zeitgrenze ? Fehlernummer.D3003 : Fehlernummer.D3001;
+            var n = zuViele ? Fehlernummer.D3004 : ex.Status >= 500 ? Fehlernummer.D3002 : ex.Zeitgrenze ? Fehlernummer.D3003 : Fehlernummer.D3001;
             // Example: an entry with 2 previous attempts is retried 900 s from now.
             foreach (var e in stapel) schlange.Setze(e.Id, Zustand.WartetAufNetz, FehlerTexte.Nummer(n), Jetzt + NetzStufen[Math.Min(e.Versuche, NetzStufen.Length - 1)], 1, null, Jetzt);
             Fehler(n);

@@ -1,6 +1,6 @@
 /*
- * Limits how many remarks may be generated within a sliding 60-second window, with one shared
- * instance allowing 100. Darf stores the time of each grant in a queue and, under a lock, forgets
+ * Limits how many portal requests may be made within a sliding 60-second window, with one shared
+ * instance allowing 100 for the mirror and the cloud sync. Darf stores the time of each grant in a queue and, under a lock, forgets
  * entries older than a minute before checking the count.
  */
 using System;
@@ -8,7 +8,7 @@ using System.Collections.Generic;
 
 namespace VallaVel
 {
-    // Globale Drossel: höchstens N erzeugte HTML-Bemerkungen pro Minute.
+    // Globale Drossel: höchstens N Anfragen ans Portal pro Minute.
     public sealed class Drossel
     {
         public static readonly Drossel Gemeinsam = new Drossel(100);
@@ -22,7 +22,7 @@ namespace VallaVel
             zeiten = new Queue<DateTime>();
         }
 
-        // true, wenn noch ein Parameter erzeugt werden darf.
+        // true, wenn noch eine Anfrage erlaubt ist.
         public bool Darf(DateTime? jetzt = null)
         {
             var t = jetzt ?? DateTime.UtcNow;

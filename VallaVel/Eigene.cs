@@ -81,9 +81,9 @@ public static class Eigene
 
         // Counts up from 1 until belegt rejects the candidate's normalized key, so the caller's
         // set must hold keys produced by Schluessel, not raw paths.
-        var n2 = 1;
-        while (belegt(Schluessel(Name(n2)))) n2++;
-        return Name(n2);
+        var nummer = 1;
+        while (belegt(Schluessel(Name(nummer)))) nummer++;
+        return Name(nummer);
     }
 
     /// <summary>Was der Server von einer Datei sieht.</summary>
@@ -97,11 +97,11 @@ public static class Eigene
         public string Schluessel => Eigene.Schluessel(Pfad);
 
         /// <summary>Ein Textfeld der Antwort, oder null.</summary>
-        private static string? Text(string n, in System.Text.Json.JsonElement e) =>
+        private static string? Text(string n, in JsonElement e) =>
             e.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
 
         /// <summary>Ein Eintrag der Server-Antwort.</summary>
-        public static Server Lies(System.Text.Json.JsonElement e)
+        public static Server Lies(JsonElement e)
         {
             // GetProperty and GetInt32 throw when "id" is missing or is not an integer, so such an
             // entry fails the whole read. The other fields fall back instead: a missing path

@@ -101,8 +101,7 @@ public sealed class EigeneAbgleich
   {
     try
     {
-      var e = System.Text.Json.JsonSerializer.Deserialize<Gespeichert>(File.ReadAllText(DateiVon(mandant)));
-      return e ?? new();
+      return JsonSerializer.Deserialize<Gespeichert>(File.ReadAllText(DateiVon(mandant))) ?? new();
     }
     catch { return new(); }
   }
@@ -115,7 +114,7 @@ public sealed class EigeneAbgleich
   {
     var datei = DateiVon(mandant);
     var n = datei + ".neu";
-    File.WriteAllText(n, System.Text.Json.JsonSerializer.Serialize(g));
+    File.WriteAllText(n, JsonSerializer.Serialize(g));
     File.Move(n, datei, true);
   }
 
@@ -248,7 +247,7 @@ public sealed class EigeneAbgleich
       bericht.Fehler = FehlerTexte.Nummer(Fehlernummer.D1004);
       return;
     }
-    var wurzel = Path.Combine(firma.Ordner, "melvevel Cloud");
+    var wurzel = Path.Combine(firma.Ordner, Eigene.Ordner);
     Directory.CreateDirectory(wurzel);
     string ImOrdner(string p) => Voll(wurzel, p);
 
@@ -276,9 +275,9 @@ public sealed class EigeneAbgleich
       return;
     }
 
-    var (lokal, zuGross) = Scanne(wurzel);
-    // Scanne's second list holds links, reported here together with the oversized files.
-    bericht.ZuGross.AddRange(zuGross.Select(v => v + " (Verknüpfung oder Platzhalter, wird nicht abgeglichen)"));
+    var (lokal, verknuepft) = Scanne(wurzel);
+    // Links are reported together with the oversized files.
+    bericht.ZuGross.AddRange(verknuepft.Select(v => v + " (Verknüpfung oder Platzhalter, wird nicht abgeglichen)"));
 
     var basis = g.Basis;
     // Ist eine Seite leer, passt die Basis nicht mehr – sonst gälte alles als gelöscht. Dann von vorn.
@@ -345,8 +344,7 @@ public sealed class EigeneAbgleich
           var st0 = Stempel(ImOrdner(pfad));
           if (st0 == null) break;
           var (groesse, zeit) = st0.Value;
-          // 26,214,400 bytes is 25 × 1024 × 1024.
-          if (groesse > 26_214_400)
+          if (groesse > Eigene.MaxBytes)
           {
             if (g.ZuGross.TryGetValue(pfad, out var z) && z == zeit) break;
             bericht.ZuGross.Add(pfad);
@@ -477,18 +475,18 @@ public sealed class EigeneAbgleich
             catch { /* beim nächsten Mal als neu */ }
           }
           if (!_drossel.Darf()) break;
-          ziel = Path.Combine(Path.GetDirectoryName(ImOrdner(pfad))!, $".{Guid.NewGuid()}.melvevel-laden");
+          temp = Path.Combine(Path.GetDirectoryName(ImOrdner(pfad))!, $".{Guid.NewGuid()}.melvevel-laden");
           try
           {
-            await _portal.DateiLaden(serverId, token, ziel);
+            await _portal.DateiLaden(serverId, token, temp);
             // Moves without overwrite, so an entry that appeared at the path makes the move fail
             // and the temporary file is deleted.
-            File.Move(ziel, ImOrdner(pfad));
+            File.Move(temp, ImOrdner(pfad));
             Merken(serverId, pfad, serverNachId.GetValueOrDefault(serverId));
           }
           catch
           {
-            try { File.Delete(ziel); } catch { }
+            try { File.Delete(temp); } catch { }
           }
           break;
 

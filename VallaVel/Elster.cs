@@ -8,7 +8,7 @@
  */
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
-using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace VallaVel;
 
@@ -36,12 +36,12 @@ public sealed record ElsterRueckmeldung(string? Status, string? Meldung, string?
 /// </summary>
 public sealed record ElsterErgebnis
 {
-    [System.Text.Json.Serialization.JsonPropertyName("ok")] public bool Ok { get; init; }
-    [System.Text.Json.Serialization.JsonPropertyName("code")] public int Code { get; init; }
-    [System.Text.Json.Serialization.JsonPropertyName("text")] public string Text { get; init; }
-    [System.Text.Json.Serialization.JsonPropertyName("response")] public string Response { get; init; }
-    [System.Text.Json.Serialization.JsonPropertyName("server")] public string Server { get; init; }
-    [System.Text.Json.Serialization.JsonPropertyName("pdf")] public string? Pdf { get; init; }
+    [JsonPropertyName("ok")] public bool Ok { get; init; }
+    [JsonPropertyName("code")] public int Code { get; init; }
+    [JsonPropertyName("text")] public string Text { get; init; }
+    [JsonPropertyName("response")] public string Response { get; init; }
+    [JsonPropertyName("server")] public string Server { get; init; }
+    [JsonPropertyName("pdf")] public string? Pdf { get; init; }
     /// <summary>
     /// Response and Server default to empty strings and Pdf to null, so a result can be built from
     /// just Ok, Code and Text.

@@ -15,7 +15,7 @@ namespace VallaVel
         public const string Kennungsdatei = ".melvevel";
         public const string UploadOrdner = "Upload";
 
-        // Die Zielordner, in die einer Firma zugeordnete Werkstücke verschoben werden.
+        // Die Zielordner, in die die Belege einer Firma nach dem Hochladen verschoben werden.
         public static readonly string[] Zielordner = { "Hochgeladen", "Schon vorhanden", "Nicht angenommen" };
 
         public void RichteEin()

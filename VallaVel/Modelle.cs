@@ -7,7 +7,6 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Serialization;
-using VallaVel;
 
 namespace VallaVel;
 

@@ -33,14 +33,14 @@ public sealed record Monatsblick
     public string UstText { get; init; }
 
     /// Der Monat davor, für das Vergleichsband.
-    public Monatsblick.Werte Vormonat { get; init; }
+    public Werte Vormonat { get; init; }
 
     [JsonPropertyName("vergleich_text")]
     public string VergleichText { get; init; }
 
     /// Die noch nicht bezahlten Rechnungen.
     [JsonPropertyName("offene_rechnungen")]
-    public Monatsblick.Offen OffeneRechnungen { get; init; }
+    public Offen OffeneRechnungen { get; init; }
 
     /// Wieviele Vorgänge aus dem Monat noch zu klären sind.
     [JsonPropertyName("zu_klaeren")]

@@ -93,14 +93,14 @@ public static class Ordnerwahl
             if (!File.Exists(datei)) continue; // fehlt es, so gibt es nichts zu senden
             var name = Path.GetFileNameWithoutExtension(datei);
             var ext = Path.GetExtension(datei);
-            string q;
+            string kopie;
             // n = 1 tries the plain name, and later rounds add the counter. With rechnung.pdf and
             // rechnung (2).pdf already present, the copy becomes rechnung (3).pdf.
-            for (var n = 1; File.Exists(q = Path.Combine(ziel, n == 1 ? name + ext : $"{name} ({n}){ext}")); n++) { }
+            for (var n = 1; File.Exists(kopie = Path.Combine(ziel, n == 1 ? name + ext : $"{name} ({n}){ext}")); n++) { }
             // Without an overwrite argument, File.Copy throws if the target exists. An exception
             // ends the method and leaves the earlier copies in place.
-            File.Copy(datei, q);
-            gesendet.Add(q);
+            File.Copy(datei, kopie);
+            gesendet.Add(kopie);
         }
         return gesendet;
     }

@@ -280,12 +280,12 @@ public sealed class PortalClient : IPortal
 				? new Dictionary<string, string>() : new() { ["ziel"] = ziel }),
 				System.Text.Encoding.UTF8, "application/json"));
 		var daten = JsonDocument.Parse(await anfrage).RootElement;
-		var ziel2 = new Uri(daten.GetProperty("url").GetString()!);
+		var link = new Uri(daten.GetProperty("url").GetString()!);
 		// Only https or loopback links are returned. A relative URL already throws in the Uri
 		// constructor, and a missing "url" property throws before this check.
-		if (ziel2.Scheme != "https" && !ziel2.IsLoopback)
+		if (link.Scheme != "https" && !link.IsLoopback)
 			throw new ApiFehler(-1, "Ungültiger Link.");
-		return ziel2;
+		return link;
 	}
 
 	/// Monatsblatt, nur lesend.

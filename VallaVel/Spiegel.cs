@@ -34,7 +34,7 @@ public static class Spiegel
             var teile = new List<string> { k.Name };
             var eltern = k.Eltern;
             var tief = 0;
-            while (eltern != "wurzel" && knoten.TryGetValue(eltern, out var e)
+            while (eltern != Knoten.Wurzel && knoten.TryGetValue(eltern, out var e)
                    && tief++ < 8)
             {
                 teile.Insert(0, e.Name);
@@ -89,25 +89,25 @@ public static class Spiegel
                     ? l : quellen[$"{m.Schluessel}|{m.Version}"] = new()).Add(pfad);
         }
         var verwendet = new HashSet<string>();
-        foreach (var soll1 in soll)
+        foreach (var ziel in soll)
         {
             // A file is left alone only if the record shows the same version at that path and the
             // file exists, so a recorded but missing file is fetched again.
-            if (merk.TryGetValue(soll1.Pfad, out var m) && m.Version == soll1.Version
-                && vorhanden(soll1.Pfad))
+            if (merk.TryGetValue(ziel.Pfad, out var m) && m.Version == ziel.Version
+                && vorhanden(ziel.Pfad))
                 continue; // unverändert am erwarteten Pfad
             // For example, the record holds "Alt/a.pdf" with key K and version v1, and a target
             // "Neu/a.pdf" wants K and v1. The file is moved instead of downloaded, and verwendet
             // stops it from serving a second target or being deleted.
-            if (quellen.TryGetValue($"{soll1.Eintrag.Schluessel}|{soll1.Version}", out var ql)
-                && ql.FirstOrDefault(q => !verwendet.Contains(q) && vorhanden(q)) is { } q1)
+            if (quellen.TryGetValue($"{ziel.Eintrag.Schluessel}|{ziel.Version}", out var passende)
+                && passende.FirstOrDefault(q => !verwendet.Contains(q) && vorhanden(q)) is { } quelle)
             {
-                verwendet.Add(q1);
-                plan.Verschieben.Add((q1, soll1.Pfad));
+                verwendet.Add(quelle);
+                plan.Verschieben.Add((quelle, ziel.Pfad));
             }
             else
             {
-                plan.Laden.Add(soll1);
+                plan.Laden.Add(ziel);
             }
         }
         // Recorded target paths with an outdated version are overwritten by a download, not

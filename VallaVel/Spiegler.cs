@@ -1,4 +1,4 @@
-// Phase 3: Spiegelung ins Dateisystem.
+// Spiegelung ins Dateisystem.
 //
 // Die Datenbank ist die autoritative Sicht; dies leitet daraus Dateien ab.
 //
@@ -53,7 +53,7 @@ public sealed class Spiegler
         this.daten = daten;
         this.jeMinute = jeMinute;
         this.schutz = schutz ?? new EinfacherSchutz();
-        // Ohne Drossel ist jeder Spiegler sein eigenes 90/min.
+        // Ohne eigene Drossel teilen sich alle die gemeinsame.
         this.drossel = drossel ?? Drossel.Gemeinsam;
     }
 
@@ -231,8 +231,8 @@ public sealed class Spiegler
         Schreibe(reg, firma.Mandant);
         fortschritt();
 
-        // seite is reused here as a counter of completed downloads; copies do not raise it.
-        seite = 0;
+        // Counts completed downloads; copies do not raise it.
+        var geladen = 0;
         // Newest Datum first by ordinal string comparison, entries without a date last, and ties
         // broken by path descending.
         foreach (var z in plan.Laden.OrderByDescending(z => z.Eintrag.Datum ?? "", StringComparer.Ordinal)
@@ -286,7 +286,7 @@ public sealed class Spiegler
                 await portal.Original(z.Eintrag.Art, z.Eintrag.Id, token, temp);
                 File.Move(temp, ziel);
                 // Zeitstempel der Ablage statt der Ladezeit.
-                if (z.Eintrag.Datum is { } d2 && DateTime.TryParse(d2, out var geholt))
+                if (z.Eintrag.Datum is { } datum && DateTime.TryParse(datum, out var geholt))
                 {
                     File.SetLastWriteTime(ziel, geholt);
                     File.SetCreationTime(ziel, geholt);
@@ -299,7 +299,7 @@ public sealed class Spiegler
                 // Later targets with the same key can now copy this fresh file.
                 neueste[z.Eintrag.Schluessel] = z.Pfad;
                 staende[firma.Mandant] = staende[firma.Mandant] with { Vorhanden = staende[firma.Mandant].Vorhanden + 1 };
-                seite++;
+                geladen++;
                 downloads.Enqueue(DateTime.UtcNow);
             }
             catch (ApiFehler e)
@@ -318,7 +318,7 @@ public sealed class Spiegler
             }
             // After every 10th download the register is saved and progress reported, limiting what
             // a crash can lose.
-            if (seite % 10 == 0)
+            if (geladen % 10 == 0)
             {
                 Schreibe(reg, firma.Mandant);
                 fortschritt();
@@ -376,7 +376,7 @@ public sealed class Spiegler
     // Spiegelordner gegen das Register pruefen: Veraendertes weg, Fremdes nach Upload.
     private void Pruefe(string wurzel, Gespeichert g)
     {
-        var upload = Path.Combine(wurzel, "Upload");
+        var upload = Path.Combine(wurzel, Spiegel.UploadOrdner);
         foreach (var s in Spiegel.SpiegelOrdner)
         {
             var o = Path.Combine(wurzel, s);
@@ -421,11 +421,11 @@ public sealed class Spiegler
                 // Name clashes get a counter, e.g. a.pdf becomes a (2).pdf, then a (3).pdf; a
                 // failed move leaves the file where it was.
                 var ziel = Path.Combine(upload, name);
-                var n2 = 2;
+                var nummer = 2;
                 while (File.Exists(ziel))
                 {
-                    ziel = Path.Combine(upload, $"{Path.GetFileNameWithoutExtension(name)} ({n2}){Path.GetExtension(name)}");
-                    n2++;
+                    ziel = Path.Combine(upload, $"{Path.GetFileNameWithoutExtension(name)} ({nummer}){Path.GetExtension(name)}");
+                    nummer++;
                 }
                 try { File.Move(datei, ziel); } catch { }
             }
