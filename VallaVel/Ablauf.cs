@@ -188,7 +188,7 @@ public sealed class Ablauf
         // The hash comes from the copy, and only if the original still matches the Stand from
         // before the wait, the copy has the same length and is complete for its format; otherwise
         // the copy is discarded and the file retried.
-        hash = Stand.Von(pfad) is { } jetzt2 && jetzt2 == vorher && new FileInfo(kopie).Length == vorher.Groesse
+        hash = Stand.Von(pfad) is { } danach && danach == vorher && new FileInfo(kopie).Length == vorher.Groesse
                && Format.Vollstaendig(kopie, art.Value)
                ? Format.Sha256(kopie) : null;
         if (hash is null)

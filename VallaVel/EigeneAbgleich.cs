@@ -341,9 +341,9 @@ public sealed class EigeneAbgleich
       {
         case Eigene.Aktion.Hochladen(var pfad, var bekanntId):
           if (hochladenGesperrt) break;
-          var st0 = Stempel(ImOrdner(pfad));
-          if (st0 == null) break;
-          var (groesse, zeit) = st0.Value;
+          var stempel = Stempel(ImOrdner(pfad));
+          if (stempel == null) break;
+          var (groesse, zeit) = stempel.Value;
           if (groesse > Eigene.MaxBytes)
           {
             if (g.ZuGross.TryGetValue(pfad, out var z) && z == zeit) break;
@@ -420,7 +420,7 @@ public sealed class EigeneAbgleich
           {
             await _portal.DateiVerschieben(id, nach, token);
             // The base follows the move only for ids it already holds.
-            if (neueBasis.TryGetValue(id, out var b0)) neueBasis[id] = b0 with { Pfad = nach };
+            if (neueBasis.TryGetValue(id, out var eintrag)) neueBasis[id] = eintrag with { Pfad = nach };
           }
           catch { /* beim nächsten Mal */ }
           break;

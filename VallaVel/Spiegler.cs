@@ -270,9 +270,9 @@ public sealed class Spiegler
                     // Copies the source's write time so the stamp stored below matches and Pruefe
                     // accepts the copy on the next run.
                     File.SetLastWriteTimeUtc(ziel, File.GetLastWriteTimeUtc(Voll(wurzel, vorhanden)));
-                    var st2 = Stempel(ziel);
+                    var stempel = Stempel(ziel);
                     schutz.SperreDatei(ziel);
-                    reg.Merk[z.Pfad] = new(z.Version, z.Eintrag.Schluessel, st2?.Groesse, st2?.Zeit);
+                    reg.Merk[z.Pfad] = new(z.Version, z.Eintrag.Schluessel, stempel?.Groesse, stempel?.Zeit);
                     staende[firma.Mandant] = staende[firma.Mandant] with { Vorhanden = staende[firma.Mandant].Vorhanden + 1 };
                     continue;
                 }
@@ -291,11 +291,11 @@ public sealed class Spiegler
                     File.SetLastWriteTime(ziel, geholt);
                     File.SetCreationTime(ziel, geholt);
                 }
-                var st = Stempel(ziel);
+                var stempel = Stempel(ziel);
                 schutz.SperreDatei(ziel);
                 // The stamp is taken after the times are set, so it matches what Pruefe will see
                 // later.
-                reg.Merk[z.Pfad] = new(z.Version, z.Eintrag.Schluessel, st?.Groesse, st?.Zeit);
+                reg.Merk[z.Pfad] = new(z.Version, z.Eintrag.Schluessel, stempel?.Groesse, stempel?.Zeit);
                 // Later targets with the same key can now copy this fresh file.
                 neueste[z.Eintrag.Schluessel] = z.Pfad;
                 staende[firma.Mandant] = staende[firma.Mandant] with { Vorhanden = staende[firma.Mandant].Vorhanden + 1 };
@@ -398,9 +398,9 @@ public sealed class Spiegler
                 if (g.Merk.TryGetValue(relativ, out var m))
                 {
                     // Aelteres Register ohne Stempel wird einmal nachgetragen — sonst waere ein aufgedrueckter Inhalt unsichtbar.
-                    if (m.Groesse is null && Stempel(datei) is (var gg, var zz))
+                    if (m.Groesse is null && Stempel(datei) is (var laenge, var zeit))
                     {
-                        g.Merk[relativ] = m with { Groesse = gg, Zeit = zz };
+                        g.Merk[relativ] = m with { Groesse = laenge, Zeit = zeit };
                         schutz.SperreDatei(datei);
                         continue;
                     }
