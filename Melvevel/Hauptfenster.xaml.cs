@@ -14,7 +14,6 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Ink;
 using System.Windows.Input;
 using System.Windows.Media;
 using VallaVel;
@@ -43,7 +42,7 @@ public partial class Hauptfenster : Window
     /// The folder view is also the start state, because reiter defaults to 0 and the XAML starts
     /// with ReiterOrdner checked.
     /// </summary>
-    private bool ordnerAnsicht => reiter == 0;
+    private bool OrdnerAnsicht => reiter == 0;
     /// <summary>
     /// Holds keys of the form Mandant + "|" + folder path. Because the whole folder list is rebuilt
     /// on every change, this window-level set is what keeps expanded folders open across rebuilds.
@@ -125,10 +124,10 @@ public partial class Hauptfenster : Window
         // message and redraws the card directly, without waiting for a model event.
         if (modell.ElsterMeldung != null && modell.ElsterSendet == null)
         {
-            var makelos = new Button { Content = "Ausblenden", Style = (Style)FindResource("LeiseKnopf") };
-            makelos.Click += (_, _) => { modell.ElsterMeldung = null; ZeigeElster(); };
-            DockPanel.SetDock(makelos, Dock.Right);
-            kopf.Children.Add(makelos);
+            var ausblenden = new Button { Content = "Ausblenden", Style = (Style)FindResource("LeiseKnopf") };
+            ausblenden.Click += (_, _) => { modell.ElsterMeldung = null; ZeigeElster(); };
+            DockPanel.SetDock(ausblenden, Dock.Right);
+            kopf.Children.Add(ausblenden);
         }
         kopf.Children.Add(new TextBlock
         {
@@ -156,9 +155,7 @@ public partial class Hauptfenster : Window
             }
             else
             {
-                // Stand.Etikett returns a UIElement; the cast to FrameworkElement is needed only
-                // to set the margin.
-                if (a.Test) { var testmarke = (System.Windows.FrameworkElement)Stand.Etikett("Test"); testmarke.Margin = new Thickness(0, 0, 8, 0); knoepfe.Children.Add(testmarke); }
+                if (a.Test) { var testmarke = Stand.Etikett("Test"); testmarke.Margin = new Thickness(0, 0, 8, 0); knoepfe.Children.Add(testmarke); }
                 var abbrechen = new Button { Content = "Abbrechen", Style = (Style)FindResource("LeiseKnopf"), Margin = new Thickness(0, 0, 8, 0), IsEnabled = modell.ElsterSendet == null };
                 abbrechen.Click += async (_, _) => await modell.BrecheElsterAb(a, firma);
                 var senden = new Button { Content = "Mit Ausweis senden", Style = (Style)FindResource(i == 0 ? "HauptKnopf" : "ZweitKnopf"), IsEnabled = modell.ElsterSendet == null };
@@ -416,17 +413,17 @@ public partial class Hauptfenster : Window
             // Safe lookup, because the list above was filtered by ContainsKey.
             var blick = modell.MonatsZahlen[firma.Mandant];
             // Kopf mit dem Monat und dem Weg ins Portal.
-            var oeffne = new DockPanel { Margin = new Thickness(16, 8, 16, 4) };
-            var feinstell = new Button { Content = "Im Portal öffnen", Style = (Style)FindResource("LeiseKnopf") };
-            feinstell.Click += (_, _) => modell.OeffnePortal("/euer", firma.Mandant);
-            Rechts(oeffne, feinstell);
-            oeffne.Children.Add(new TextBlock
+            var kopf = new DockPanel { Margin = new Thickness(16, 8, 16, 4) };
+            var imPortal = new Button { Content = "Im Portal öffnen", Style = (Style)FindResource("LeiseKnopf") };
+            imPortal.Click += (_, _) => modell.OeffnePortal("/euer", firma.Mandant);
+            Rechts(kopf, imPortal);
+            kopf.Children.Add(new TextBlock
             {
                 Text = (modell.Firmen.Count > 1 ? firma.Name + " · " : "") + (blick.MonatText ?? "Dieser Monat"),
                 FontSize = 13, FontWeight = FontWeights.SemiBold, Foreground = R("Text"),
                 VerticalAlignment = VerticalAlignment.Center,
             });
-            Monatsliste.Children.Add(oeffne);
+            Monatsliste.Children.Add(kopf);
             // An optional note from the month data, shown in the warning colour above the amounts.
             if (blick.Hinweis is { } hinweis)
                 Monatsliste.Children.Add(new TextBlock
@@ -536,13 +533,13 @@ public partial class Hauptfenster : Window
     /// </summary>
     private UIElement Zeile(Eintrag e)
     {
-        var grid = new DockPanel { Margin = new Thickness(16, 10, 16, 10), Background = Brushes.Transparent };
-        grid.Children.Add(Symbol(e.Name));
+        var zeile = new DockPanel { Margin = new Thickness(16, 10, 16, 10), Background = Brushes.Transparent };
+        zeile.Children.Add(Symbol(e.Name));
 
         // A missing connection for the entry overrides its own state badge.
         var stil = modell.OhneVerbindung(e) ? Stand.Fehler("Neu verbinden") : Stil(e);
         DockPanel.SetDock(stil, Dock.Right);
-        grid.Children.Add(stil);
+        zeile.Children.Add(stil);
 
         var text = new StackPanel { Margin = new Thickness(12, 0, 8, 0), VerticalAlignment = VerticalAlignment.Center };
         text.Children.Add(new TextBlock { Text = e.Name, FontSize = 13, FontWeight = FontWeights.Medium, Foreground = (Brush)FindResource("Text"), TextTrimming = TextTrimming.CharacterEllipsis });
@@ -556,22 +553,22 @@ public partial class Hauptfenster : Window
             Foreground = (Brush)FindResource("TextGedaempft"),
             Margin = new Thickness(0, 2, 0, 0),
         });
-        grid.Children.Add(text);
+        zeile.Children.Add(text);
         // Finished and duplicate entries open in the portal on a double-click. Failed and rejected
         // entries with an error code open an explanation on a single click. Any other row only
         // shows e.Fehler as its tooltip.
         var nachPortal = e.Zustand is Zustand.Hochgeladen or Zustand.Dublette;
-        grid.ToolTip = nachPortal ? "Doppelklick öffnet den Beleg im Portal" : e.Fehler;
+        zeile.ToolTip = nachPortal ? "Doppelklick öffnet den Beleg im Portal" : e.Fehler;
         if (nachPortal)
         {
-            grid.Cursor = Cursors.Hand;
-            grid.MouseLeftButtonDown += (_, a) => { if (a.ClickCount == 2) modell.OeffneImPortal(e); };
+            zeile.Cursor = Cursors.Hand;
+            zeile.MouseLeftButtonDown += (_, a) => { if (a.ClickCount == 2) modell.OeffneImPortal(e); };
         }
         else if (e.Fehler != null && e.Zustand is Zustand.Angehalten or Zustand.Abgelehnt)
         {
-            grid.Cursor = Cursors.Hand;
-            grid.ToolTip = "Klick zeigt, was los ist";
-            grid.MouseLeftButtonDown += (_, a) =>
+            zeile.Cursor = Cursors.Hand;
+            zeile.ToolTip = "Klick zeigt, was los ist";
+            zeile.MouseLeftButtonDown += (_, a) =>
             {
                 if (a.ClickCount != 1) return;
                 var meldung = FehlerText(e);
@@ -580,7 +577,7 @@ public partial class Hauptfenster : Window
                 Fragefenster.Frage(e.Name, meldung, "OK");
             };
         }
-        return grid;
+        return zeile;
     }
 
     /// <summary>
@@ -610,12 +607,12 @@ public partial class Hauptfenster : Window
         var zeilen = wartende.Take(20).Select(e => "• " + e.Name + "\n   " + FehlerText(e));
         var text = (wartende.Count == 1 ? "Diese Datei ist noch nicht im Portal:" : $"Diese {wartende.Count} Dateien sind noch nicht im Portal:")
             + "\n\n" + string.Join("\n\n", zeilen) + (wartende.Count > 20 ? $"\n\n… und {wartende.Count - 20} weitere." : "");
-        var angelehnt = wartende.Any(e => e.Zustand == Zustand.Abgelehnt);
-        if (angelehnt) text += "\n\nNicht angenommene Dateien liegen im Ordner „Nicht angenommen“. „Erledigt“ nimmt sie aus der Liste.";
+        var abgelehnt = wartende.Any(e => e.Zustand == Zustand.Abgelehnt);
+        if (abgelehnt) text += "\n\nNicht angenommene Dateien liegen im Ordner „Nicht angenommen“. „Erledigt“ nimmt sie aus der Liste.";
         var titel = wartende.Count == 1 ? "1 Datei braucht dich" : $"{wartende.Count} Dateien brauchen dich";
         // With any rejected file the dialog offers two buttons; a return of 0 clears the rejected
         // entries. Without rejected files it is a plain notice.
-        if (angelehnt) { if (Fragefenster.Frage(titel, text, "Erledigt", "Später") == 0) modell.RaeumeAbgelehnte(); }
+        if (abgelehnt) { if (Fragefenster.Frage(titel, text, "Erledigt", "Später") == 0) modell.RaeumeAbgelehnte(); }
         else Fragefenster.Frage(titel, text, "OK");
     }
 
@@ -641,14 +638,14 @@ public partial class Hauptfenster : Window
     {
         // The extension is lowercased first, so ".JPG" and ".jpg" match the same case. A name
         // without an extension gets the generic document icon.
-        var benutzen = Path.GetExtension(name).ToLowerInvariant() switch
+        var geometrie = Path.GetExtension(name).ToLowerInvariant() switch
         {
             ".jpg" or ".jpeg" or ".png" or ".heic" or ".heif" =>
                 "M21 19V5a2 2 0 0 0-2-2H5a2 2 0 0 0-2 2v14a2 2 0 0 0 2 2h14a2 2 0 0 0 2-2zM8.5 13.5l2.5 3 3.5-4.5 4.5 6H5l3.5-4.5z",
             ".xml" => "M9.4 16.6 4.8 12l4.6-4.6L8 6l-6 6 6 6 1.4-1.4zm5.2 0 4.6-4.6-4.6-4.6L16 6l6 6-6 6-1.4-1.4z",
             _ => "M14 2H6a2 2 0 0 0-2 2v16a2 2 0 0 0 2 2h12a2 2 0 0 0 2-2V8l-6-6zm4 18H6V4h7v5h5v11z",
         };
-        var icon = new System.Windows.Shapes.Path { Data = Geometry.Parse(benutzen), Fill = (Brush)FindResource("TextGedaempft"), Width = 18, Height = 18, Stretch = Stretch.Uniform, VerticalAlignment = VerticalAlignment.Center };
+        var icon = new System.Windows.Shapes.Path { Data = Geometry.Parse(geometrie), Fill = (Brush)FindResource("TextGedaempft"), Width = 18, Height = 18, Stretch = Stretch.Uniform, VerticalAlignment = VerticalAlignment.Center };
         DockPanel.SetDock(icon, Dock.Left);
         return icon;
     }
@@ -666,9 +663,9 @@ public partial class Hauptfenster : Window
     /// </summary>
     private void ZeigeOrdner()
     {
-        OrdnerRahmen.Visibility = ordnerAnsicht ? Visibility.Visible : Visibility.Collapsed;
+        OrdnerRahmen.Visibility = OrdnerAnsicht ? Visibility.Visible : Visibility.Collapsed;
         Ordnerliste.Children.Clear();
-        if (!ordnerAnsicht) return;
+        if (!OrdnerAnsicht) return;
         foreach (var firma in modell.Firmen.ToList())
         {
             if (modell.Firmen.Count > 1)
@@ -680,8 +677,8 @@ public partial class Hauptfenster : Window
             Ordnerliste.Children.Add(UploadZeile(firma));
             if (VerarbeitungZeile(firma) is { } lauf) Ordnerliste.Children.Add(lauf);
             // A company without file data still gets a tree built from an empty list.
-            var stand = modell.Dateien.TryGetValue(firma.Mandant, out var datei) ? datei : new List<Spiegler.Datei>();
-            foreach (var knoten in Ordnerknoten.Baue(stand))
+            var dateien = modell.Dateien.TryGetValue(firma.Mandant, out var vorhanden) ? vorhanden : new List<Spiegler.Datei>();
+            foreach (var knoten in Ordnerknoten.Baue(dateien))
                 OrdnerZeilen(knoten, firma, 0);
             Ordnerliste.Children.Add(CloudZeile(firma));
             if (modell.Belegung.TryGetValue(firma.Mandant, out var belegung))
@@ -735,27 +732,27 @@ public partial class Hauptfenster : Window
     {
         var wartende = modell.Offene.Count(e => e.Mandant == firma.Mandant && !Zustaende.IstEnde(e.Zustand));
         var fehler = modell.Offene.Count(e => e.Mandant == firma.Mandant && e.Zustand is Zustand.Angehalten or Zustand.Abgelehnt);
-        var grid = Reihe(0, () => Modell.Oeffne(firma.Upload.Ordner), "Doppelklick öffnet den Ordner Upload");
+        var zeile = Reihe(0, () => Modell.Oeffne(firma.Upload.Ordner), "Doppelklick öffnet den Ordner Upload");
         // The 12-pixel spacer takes the place of the expand arrow used in folder rows.
-        Links(grid, new System.Windows.Controls.Border { Width = 12 });
-        Links(grid, Bild(SchlossOffen, R("TextGedaempft"), 11));
-        Links(grid, Bild(UploadBild, R("TextGedaempft")));
+        Links(zeile, new System.Windows.Controls.Border { Width = 12 });
+        Links(zeile, Bild(SchlossOffen, R("TextGedaempft"), 11));
+        Links(zeile, Bild(UploadBild, R("TextGedaempft")));
         // Counts as locked only when there is at least one failing entry and every failing entry
         // of this company passes IstGesperrt.
         var gesperrt = fehler > 0 && modell.Offene.Where(e => e.Mandant == firma.Mandant && e.Zustand is Zustand.Angehalten or Zustand.Abgelehnt).All(modell.IstGesperrt);
         if (fehler > 0)
         {
-            grid.Cursor = Cursors.Hand;
-            grid.ToolTip = "Klick zeigt, welche Dateien noch nicht im Portal sind";
-            grid.MouseLeftButtonDown += (_, a) => { if (a.ClickCount == 1) ZeigeWartende(firma); };
+            zeile.Cursor = Cursors.Hand;
+            zeile.ToolTip = "Klick zeigt, welche Dateien noch nicht im Portal sind";
+            zeile.MouseLeftButtonDown += (_, a) => { if (a.ClickCount == 1) ZeigeWartende(firma); };
         }
         // Badge priority: locked, then files needing attention, then upload progress, then ready.
-        Rechts(grid, gesperrt ? Stand.Fehler("Hochladen aus")
+        Rechts(zeile, gesperrt ? Stand.Fehler("Hochladen aus")
             : fehler > 0 ? Stand.Fehler(fehler == 1 ? "1 Datei braucht dich" : $"{fehler} Dateien brauchen dich")
             : wartende > 0 ? Stand.Laeuft(Stapel(firma, wartende)) : Stand.Erledigt("Bereit"));
-        Rechts(grid, Klein("hier ablegen"));
-        grid.Children.Add(Titel("Upload", true));
-        return grid;
+        Rechts(zeile, Klein("hier ablegen"));
+        zeile.Children.Add(Titel("Upload", true));
+        return zeile;
     }
 
     /// <summary>Wie weit die laufende Welle ist: schon hochgeladen von insgesamt.</summary>
@@ -789,29 +786,29 @@ public partial class Hauptfenster : Window
         }
         else return null;
         // Die Zeile steht eingerückt unter Upload.
-        var grid = new DockPanel { Margin = new Thickness(54, 2, 16, 6), Background = Brushes.Transparent };
+        var zeile = new DockPanel { Margin = new Thickness(54, 2, 16, 6), Background = Brushes.Transparent };
         // The row opens the portal only when no bar is shown. A text containing "zu klären" leads
         // to the question filter, any other text to the full receipt list.
         if (anteil is null)
         {
-            grid.Cursor = Cursors.Hand; grid.ToolTip = "Klick öffnet die Belege im Portal";
-            grid.MouseLeftButtonUp += (_, _) => modell.OeffnePortal(text.Contains("zu klären") ? "/belege?status=frage" : "/belege", firma.Mandant);
+            zeile.Cursor = Cursors.Hand; zeile.ToolTip = "Klick öffnet die Belege im Portal";
+            zeile.MouseLeftButtonUp += (_, _) => modell.OeffnePortal(text.Contains("zu klären") ? "/belege?status=frage" : "/belege", firma.Mandant);
         }
         // Der Balken steht rechts; Rechts reiht nach links ein.
         if (anteil is double fortschritt)
-            Rechts(grid, new ProgressBar
+            Rechts(zeile, new ProgressBar
             {
                 Value = fortschritt * 100, Width = 80, Height = 4,
                 Foreground = R("Blau"), Background = R("BlauHell"),
                 BorderThickness = new Thickness(0), VerticalAlignment = VerticalAlignment.Center,
             });
-        Links(grid, new System.Windows.Shapes.Ellipse
+        Links(zeile, new System.Windows.Shapes.Ellipse
         {
             Width = 7, Height = 7, Fill = farbe,
             Margin = new Thickness(0, 0, 8, 0), VerticalAlignment = VerticalAlignment.Center,
         });
-        grid.Children.Add(new TextBlock { Text = text, FontSize = 12, Foreground = R("TextZwei"), TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center });
-        return grid;
+        zeile.Children.Add(new TextBlock { Text = text, FontSize = 12, Foreground = R("TextZwei"), TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center });
+        return zeile;
     }
 
     /// <summary>

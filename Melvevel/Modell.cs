@@ -111,7 +111,7 @@ sealed class Modell : INotifyPropertyChanged
             int gesamt = Abgelegt.Count;
             var einträge = Abgelegt.Select(p => schlange.NachQuelle(p)).ToList();
             int fertig = einträge.Count(x => x != null && Zustaende.IstEnde(x.Zustand));
-            var sonst = einträge.Where(x => x?.Zustand == Zustand.Abgelehnt).ToList();
+            var abgelehnt = einträge.Where(x => x?.Zustand == Zustand.Abgelehnt).ToList();
             var kaputt = einträge.FirstOrDefault(x => x != null && (x.Zustand == Zustand.WartetAufNetz || x.Zustand == Zustand.Angehalten));
 
             if (kaputt != null && fertig < gesamt)
@@ -124,7 +124,7 @@ sealed class Modell : INotifyPropertyChanged
                 int aktiv = einträge.FindIndex(x => x == null || !Zustaende.IstEnde(x.Zustand));
                 string wird = System.IO.Path.GetFileName(Abgelegt[Math.Max(0, aktiv)]);
                 return new AblageStandDaten((double)fertig / gesamt,
-                    gesamt == 1 ? $"{wird} wird hochgeladen" : $"Datei {fertig + 1} von {gesamt} wird hochgeladen: {wird}", sonst.Count > 0, Fertig: false);
+                    gesamt == 1 ? $"{wird} wird hochgeladen" : $"Datei {fertig + 1} von {gesamt} wird hochgeladen: {wird}", abgelehnt.Count > 0, Fertig: false);
             }
             int neu = einträge.Count(x => x?.Zustand == Zustand.Hochgeladen);
             int schon = einträge.Count(x => x?.Zustand == Zustand.Dublette);
@@ -132,10 +132,10 @@ sealed class Modell : INotifyPropertyChanged
             if (neu > 0) teile.Add(neu == 1 ? "1 Datei hochgeladen" : $"{neu} Dateien hochgeladen");
             if (schon > 0) teile.Add(schon == 1 ? "1 schon vorhanden" : $"{schon} schon vorhanden");
             var text = string.Join(", ", teile);
-            foreach (var k in sonst.Take(3))
+            foreach (var k in abgelehnt.Take(3))
                 text += (text.Length > 0 ? "\n" : "") + $"Nicht angenommen: {(k.Fehler != null && Enum.TryParse<Fehlernummer>(k.Fehler.Replace("-", ""), out var n) ? FehlerTexte.Text(n, k.Name, Firmenname(k.Mandant), "") : k.Fehler)}";
-            if (sonst.Count > 3) text += $"\n… und {sonst.Count - 3} weitere nicht angenommen";
-            return new AblageStandDaten(1.0, text, sonst.Count > 0, Fertig: true);
+            if (abgelehnt.Count > 3) text += $"\n… und {abgelehnt.Count - 3} weitere nicht angenommen";
+            return new AblageStandDaten(1.0, text, abgelehnt.Count > 0, Fertig: true);
         }
     }
 
@@ -316,7 +316,7 @@ sealed class Modell : INotifyPropertyChanged
     public List<(ElsterAuftrag Auftrag, Firma Firma)> ElsterOffen =>
         Firmen.SelectMany(f => (Elster.TryGetValue(f.Mandant, out var l) ? l : new List<ElsterAuftrag>()).Select(a => (a, f))).ToList();
 
-    static string EricBasis => System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "melvevel", "eric");
+    static string EricBasis => System.IO.Path.Combine(Daten, "eric");
     bool ericGeprueft;
     async Task PruefeEric(Firma firma)
     {
@@ -386,16 +386,16 @@ sealed class Modell : INotifyPropertyChanged
     /// Das Ergebnis einer Sendung: angekommen?, Überschrift, Text.
     public Action<bool, string, string> ElsterErgebnisZeigen;
 
-    async Task SendeElsterKern(ElsterAuftrag a, Firma firma, Action<string> Melde)
+    async Task SendeElsterKern(ElsterAuftrag a, Firma firma, Action<string> melde)
     {
         await PruefeEric(firma);   // der Baustein – fehlt er, lädt das Portal ihn
-        if (!Eric.Vorhanden) { Melde("Der ELSTER-Baustein ließ sich nicht laden. Bitte prüfe die Internetverbindung und versuche es noch einmal."); return; }
+        if (!Eric.Vorhanden) { melde("Der ELSTER-Baustein ließ sich nicht laden. Bitte prüfe die Internetverbindung und versuche es noch einmal."); return; }
 
         ElsterSchritt = "AusweisApp wird gesucht";
         Geaendert("Elster");
-        if (!await VallaVel.AusweisApp.Laeuft()) { Melde("Bitte starte zuerst die AusweisApp und lege den Ausweis bereit. Danach noch einmal „Mit Ausweis senden“."); return; }
+        if (!await VallaVel.AusweisApp.Laeuft()) { melde("Bitte starte zuerst die AusweisApp und lege den Ausweis bereit. Danach noch einmal „Mit Ausweis senden“."); return; }
         var token = Tresor.Lies(firma.Mandant);
-        if (token == null) { Melde("Bitte die Firma neu verbinden."); return; }
+        if (token == null) { melde("Bitte die Firma neu verbinden."); return; }
 
         ElsterSchritt = "AusweisApp fragt nach dem Ausweis";
         Geaendert("Elster");
@@ -403,7 +403,7 @@ sealed class Modell : INotifyPropertyChanged
         try
         {
             var r = await portal.ElsterErgebnisMelden(a.Id, ergebnis, token);
-            Melde(r.Status == "gesendet"
+            melde(r.Status == "gesendet"
                 ? $"{a.Art} {a.Bezeichnung} ist an ELSTER gesendet." + (r.Ticket != null ? $" Ticket {r.Ticket}." : "")
                 : (r.Meldung ?? "ELSTER hat die Meldung nicht angenommen.") + (ergebnis.Code != 0 ? $" (ERiC {ergebnis.Code})" : ""));
             bool ok = r.Status == "gesendet";
@@ -415,13 +415,13 @@ sealed class Modell : INotifyPropertyChanged
         }
         catch (ApiFehler e) when (e.Status == 409)
         {
-            Melde("Dieser Auftrag wartet nicht mehr. Im Portal steht der aktuelle Stand.");
+            melde("Dieser Auftrag wartet nicht mehr. Im Portal steht der aktuelle Stand.");
         }
         catch
         {
             // Bei ELSTER angekommen, aber das Portal weiß es noch nicht: später nachmelden.
             if (ergebnis.Ok) elsterNachzuholen[a.Id] = (ergebnis, firma);
-            Melde(ergebnis.Ok
+            melde(ergebnis.Ok
                 ? "An ELSTER gesendet, aber das Portal war nicht erreichbar. melvevel meldet es beim nächsten Mal."
                 : "Senden ging nicht: " + (ergebnis.Text.Length > 0 ? ergebnis.Text : $"Fehler {ergebnis.Code}"));
             Ui(() => ElsterErgebnisZeigen?.Invoke(ergebnis.Ok,
@@ -542,8 +542,8 @@ sealed class Modell : INotifyPropertyChanged
             || (netzGestoert && Offene.Any(e => e.Zustand == Zustand.WartetAufNetz));
 
         var laut = meldungen.Where(m => !FehlerTexte.Still(m.Nummer)).ToList();
-        var welt = laut.LastOrDefault(m => m.Nummer == Fehlernummer.D4002);
-        if (welt != null) { Sperrgrund = welt.Text; Geaendert("Probleme"); }
+        var sperre = laut.LastOrDefault(m => m.Nummer == Fehlernummer.D4002);
+        if (sperre != null) { Sperrgrund = sperre.Text; Geaendert("Probleme"); }
         Geaendert("Statuszeile");
         if (laut.Count == 0) return;
 
@@ -654,8 +654,8 @@ sealed class Modell : INotifyPropertyChanged
             Sichere();
             return;
         }
-        var liegenda = ablauf.Kandidaten(firma.Upload).Count;
-        var wahl = FrageFreigabe?.Invoke(firma, liegenda) ?? Freigabe.Abbrechen;
+        var liegend = ablauf.Kandidaten(firma.Upload).Count;
+        var wahl = FrageFreigabe?.Invoke(firma, liegend) ?? Freigabe.Abbrechen;
         switch (wahl)
         {
             case Freigabe.Hochladen:
@@ -694,7 +694,7 @@ sealed class Modell : INotifyPropertyChanged
         if (konflikt != null) return $"Dieser Ordner gehört schon zu {konflikt.Name} oder liegt darin. Jede Firma braucht einen eigenen Ordner.";
 
         // Ein Ordner, der schon einer anderen Firma gehört, wird nicht übernommen.
-        try { var drin = System.IO.File.ReadAllText(System.IO.Path.Combine(ordner, ".melvevel")).Trim(); if (drin.Length > 0 && drin != firma.Mandant) return "In diesem Ordner war schon eine andere Firma eingerichtet. Nimm einen anderen Ordner."; } catch { }
+        try { var drin = System.IO.File.ReadAllText(System.IO.Path.Combine(ordner, Firma.Kennungsdatei)).Trim(); if (drin.Length > 0 && drin != firma.Mandant) return "In diesem Ordner war schon eine andere Firma eingerichtet. Nimm einen anderen Ordner."; } catch { }
 
         var sync = Ordnerwahl.SyncDienst(ordner, profil);
         if (sync != null && Bestaetige?.Invoke("Dieser Ordner liegt in " + sync, "Dort können Dateien als Platzhalter oder doppelt erscheinen. Empfohlen ist ein Ort außerhalb.", "Trotzdem verwenden") != true) return null;
@@ -739,12 +739,12 @@ sealed class Modell : INotifyPropertyChanged
             if (!bestaetigt.Contains(firma.Mandant)) continue;      // erst fragen, dann hochladen
 
             // Fehlt die Markierung im Upload-Ordner, wird er neu eingerichtet.
-            var cloudOrdner = firma.Upload;
-            if (!System.IO.File.Exists(System.IO.Path.Combine(cloudOrdner.Ordner, ".melvevel"))) try { cloudOrdner.RichteEin(); } catch { }
+            var uploadOrdner = firma.Upload;
+            if (!System.IO.File.Exists(System.IO.Path.Combine(uploadOrdner.Ordner, Firma.Kennungsdatei))) try { uploadOrdner.RichteEin(); } catch { }
 
-            await ablauf.Sichte(cloudOrdner, 5);
+            await ablauf.Sichte(uploadOrdner, 5);
             Ui(Aktualisiere);
-            await ablauf.LadeHoch(cloudOrdner);
+            await ablauf.LadeHoch(uploadOrdner);
             Ui(Aktualisiere);
 
             // Der Speicherstand: höchstens alle zehn Minuten gefragt.
@@ -856,7 +856,7 @@ sealed class Modell : INotifyPropertyChanged
     {
         try
         {
-            var ordner = System.IO.Path.Combine(f.Ordner, "melvevel Cloud");
+            var ordner = System.IO.Path.Combine(f.Ordner, Eigene.Ordner);
             return System.IO.Directory.Exists(ordner) ? System.IO.Directory.EnumerateFiles(ordner, "*", System.IO.SearchOption.AllDirectories).Count(d => !VallaVel.Eigene.Uebersprungen(System.IO.Path.GetFileName(d))) : 0;
         }
         catch { return 0; }

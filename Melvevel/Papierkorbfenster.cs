@@ -34,7 +34,7 @@ internal sealed class Papierkorbfenster : Window
         MinHeight = 300;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
         // FindResource throws if the "Fenster" style is missing from the application resources.
-        Style = (Style)System.Windows.Application.Current.FindResource("Fenster");
+        Style = (Style)Application.Current.FindResource("Fenster");
         Icon = new BitmapImage(new Uri("pack://application:,,,/Assets/logo.png"));
 
         DockPanel rahmen = new() { Margin = new Thickness(20) };
@@ -93,7 +93,7 @@ internal sealed class Papierkorbfenster : Window
         };
     }
 
-    private System.Windows.Media.Brush Farbe(string schlüssel) => (System.Windows.Media.Brush)FindResource(schlüssel);
+    private Brush Farbe(string schlüssel) => (Brush)FindResource(schlüssel);
 
     private void Baue()
     {
@@ -136,7 +136,7 @@ internal sealed class Papierkorbfenster : Window
 
                 // Label and enabled state come from laedt, because the row is recreated on every
                 // rebuild.
-                System.Windows.Controls.Button knopf = new()
+                Button knopf = new()
                 {
                     Content = laedt.Contains(eintrag.Id) ? "Bitte warten" : "Wiederherstellen",
                     IsEnabled = !laedt.Contains(eintrag.Id),

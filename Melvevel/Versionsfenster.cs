@@ -42,16 +42,16 @@ internal sealed class Versionsfenster : Window
             new Uri("pack://application:,,,/Assets/logo.png"));
 
         var kopf = new DockPanel { Margin = new Thickness(16, 16, 16, 10) };
-        var jetzt = new Button
+        var aktualisieren = new Button
         {
             Content = "Jetzt aktualisieren",
             Style = (Style)FindResource("HauptKnopf"),
         };
-        jetzt.Click += (_, _) => app.SucheUpdates(false);
+        aktualisieren.Click += (_, _) => app.SucheUpdates(false);
         // The button is docked right and added before the title, so the title, as the last child,
         // takes the remaining width.
-        DockPanel.SetDock(jetzt, Dock.Right);
-        kopf.Children.Add(jetzt);
+        DockPanel.SetDock(aktualisieren, Dock.Right);
+        kopf.Children.Add(aktualisieren);
         kopf.Children.Add(new TextBlock
         {
             Text = "Installiert: melvevel " + Modell.Version,
